@@ -1,0 +1,12 @@
+namespace ZenveRia.Core.Web.Modules.Account
+{
+	public class ForgotPasswordViewModel
+	{
+		public ForgotPasswordViewModel()
+		{
+			Email = string.Empty;
+		}
+
+		public string Email { get; set; }
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace ZenveRia.Core.Web.Modules.Chamber
+{
+   public static class DateTimeToUnix
+   {
+       private static readonly DateTime BaseTime = new DateTime(1970, 1, 1);
+
+       public static long ToUnixEpoch(this DateTime dt)
+       {
+            return (long)(dt - BaseTime).TotalSeconds;
+       }
+
+       public static DateTime ToDateTime(this long seconds)
+       {
+           var time = new DateTime(1970, 1, 1);
+           long newTime = seconds*TimeSpan.TicksPerSecond;
+           return new DateTime(time.Ticks + newTime);
+       }
+   }
+}

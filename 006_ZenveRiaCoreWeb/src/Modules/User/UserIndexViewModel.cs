@@ -1,0 +1,31 @@
+using ZenveRia.Core.Web.Modules.Shared;
+
+using Nancy;
+using Nancy.ModelBinding;
+using Nancy.Security;
+
+using ZenveRia.Core.Mongo.Domain;
+using ZenveRia.Core.Mongo.Read;
+using ZenveRia.Core.Mongo.Write;
+
+using Nancy.ViewEngines;
+using Nancy.ViewEngines.Razor;
+
+namespace ZenveRia.Core.Web.Modules.User
+{
+    public class UserIndexViewModel : LayoutViewModel
+    {
+
+        public UserIndexViewModel()
+		{
+			
+		}
+
+		public UserIndexViewModel(NancyContext context) : base(context)
+		{
+			
+        }
+        
+        public bool CanAddUser { get; set; }
+    }
+}
