@@ -1,5 +1,4 @@
 using ZenveRia.Core.Data;
-using ZenveRia.Core.Data.Repositories;
 
 namespace ZenveRia.Core.Web.Configuration
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using ZenveRia.Core.Data;
-using ZenveRia.Core.Web.Models.Common;
 using ZenveRia.Core.Web.Services.Authentication;
 using NLog;
 using Nancy;
@@ -15,7 +14,6 @@ using MongoDB.Bson;
 using System.Globalization;
 using FeatureToggle;
 using Newtonsoft.Json;
-using ZenveRia.Core.Web.Models;
 
 namespace ZenveRia.Core.Web.Modules.Chamber
 {
@@ -100,7 +98,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                     return Response.AsRedirect("/Chamber/Index");
                 }
 
-                var chamber = db.GetChamber(_.Id);
+                var chamber = db.GetChamber((string)_.Id);
                 var customer = db.GetCustomer(chamber.CustomerId);
 
                 var chamberInputs = new string[7];
@@ -174,7 +172,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                     return Response.AsRedirect("/Chamber/Index");
                 }
 
-                var chamber = db.GetChamber(_.Id);
+                var chamber = db.GetChamber((string)_.Id);
                 var customer = db.GetCustomer(chamber.CustomerId);
 
                 var chamberInputs = new string[7];

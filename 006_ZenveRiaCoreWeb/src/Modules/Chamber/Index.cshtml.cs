@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using ZenveRia.Core.Data;
-using ZenveRia.Core.Web.Configuration.Settings;
+using static ZenveRia.Core.Web.Configuration.Settings;
 using ZenveRia.Core.Web.Modules.Shared;
 using ZenveRia.Core.Web.Services.Authentication;
 using Newtonsoft.Json;

@@ -7,9 +7,6 @@ using Nancy.ModelBinding;
 using Nancy.Security;
 using Nancy.Authentication.Forms;
 
-using ZenveRia.Core.Mongo.Domain;
-using ZenveRia.Core.Mongo.Read;
-using ZenveRia.Core.Mongo.Write;
 
 using Nancy.ViewEngines;
 using Nancy.ViewEngines.Razor;

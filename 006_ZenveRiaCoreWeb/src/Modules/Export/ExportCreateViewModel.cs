@@ -15,7 +15,7 @@ namespace ZenveRia.Core.Web.Modules.Export
 			this.StartDate = this.EndDate.AddYears (-1);
 		}
 
-		public ExportCreateViewModel(NancyContext context, IEnumerable<Chamber> chambers) : base(context) {
+		public ExportCreateViewModel(NancyContext context, IEnumerable<Data.Chamber> chambers) : base(context) {
 			this.EndDate = System.DateTime.Now.Date;
 			this.StartDate = this.EndDate.AddYears (-1);
 			this.Chambers = new List<SelectListItem> ();

@@ -11,7 +11,7 @@ using System.Linq;
 using System.Text;
 
 using ZenveRia.Core.Data;
-using ZenveRia.Core.Web.Configuration.Settings;
+using static ZenveRia.Core.Web.Configuration.Settings;
 using ZenveRia.Core.Web.Modules.Shared;
 using ZenveRia.Core.Web.Services.Authentication;
 
@@ -74,7 +74,7 @@ namespace ZenveRia.Core.Web.Modules.Home
             Get["/"] = Get["/Index"] = _ =>
             {
                 UserIdentity user = userStore.FindByUserName(Context.CurrentUser.UserName);
-                Customer customer = db.GetCustomer(user.CustomerId);
+                Data.Customer customer = db.GetCustomer(user.CustomerId);
                 ViewBag.customerName = customer.CustomerName;
                 ViewBag.customerId = customer.Id;
                 ViewBag.cloudIp = db.GetDataServiceAddress();

@@ -4,7 +4,7 @@ using Nancy;
 using Nancy.Security;
 
 using ZenveRia.Core.Data;
-using ZenveRia.Core.Web.Configuration.Settings;
+using static ZenveRia.Core.Web.Configuration.Settings;
 
 namespace ZenveRia.Core.Web.Modules.Shared
 {

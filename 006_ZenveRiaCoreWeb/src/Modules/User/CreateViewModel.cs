@@ -6,9 +6,6 @@ using Nancy;
 using Nancy.ModelBinding;
 using Nancy.Security;
 
-using ZenveRia.Core.Mongo.Domain;
-using ZenveRia.Core.Mongo.Read;
-using ZenveRia.Core.Mongo.Write;
 
 using Nancy.ViewEngines;
 using Nancy.ViewEngines.Razor;

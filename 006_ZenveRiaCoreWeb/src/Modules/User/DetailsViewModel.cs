@@ -36,7 +36,7 @@ namespace ZenveRia.Core.Web.Modules.User
                 CustomerName = string.Empty;
             }
 
-            public CustomerWrapper(Customer customer)
+            public CustomerWrapper(Data.Customer customer)
                 : this()
             {
                 if (customer != null)

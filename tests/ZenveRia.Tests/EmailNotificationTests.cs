@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using PasswordHashTool;
+using Xunit;
+using ZenveRia.Core.Data;
+using ZenveRia.Core.Web.Services.Authentication;
+using ZenveRia.Core.Web.Services.EmailNotificationServices;
+
+namespace ZenveRia.Tests
+{
+    public class EmailNotificationTests : IClassFixture<MongoFixture>
+    {
+        private readonly DataStore store;
+
+        public EmailNotificationTests(MongoFixture mongo)
+        {
+            store = mongo.NewDataStore();
+        }
+
+        [Fact]
+        public void DueStatusAndAlarmEmailsAreSentAndCounted()
+        {
+            Chamber chamber = store.AddChamber("CUST01", "123456");
+            SampleChamber.Configure(store, chamber);
+            store.AddChamberData(chamber, SampleChamber.Line(DateTime.UtcNow, 25, 100, "HIGH"));
+            int smtpPort = WebFixture.FreePort();
+            DateTime now = DateTime.UtcNow;
+
+            // Notified a moment ago: nothing is due
+            string quiet = AddWatcher("quiet", chamber, smtpPort);
+            store.UpdateEmailNotificationTimestamps(quiet, now, now);
+            string watcher = AddWatcher("watcher", chamber, smtpPort);
+
+            var service = new EmailNotificationService(store);
+            using (var smtp = new SmtpListener(smtpPort))
+            {
+                service.Start();
+                var mails = new List<string>();
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(smtp.Messages.TryTake(out string mail, TimeSpan.FromSeconds(20)));
+                    mails.Add(mail);
+                }
+                service.Stop();
+
+                Assert.All(mails, m => Assert.Contains("watcher@example.test", m));
+                Assert.Single(mails, m => m.Contains("Subject: ZenveRia Status: watcher"));
+                Assert.Single(mails, m => m.Contains("Subject: ZenveRia ALARM: watcher"));
+                Assert.False(smtp.Messages.TryTake(out _, TimeSpan.FromSeconds(1)));
+            }
+
+            Assert.Equal(1, store.GetChamber(chamber.Id.ToString()).CurrentStatus.AlarmEmailsSent);
+            EmailNotificationSettings settings = store.GetEmailNotificationSettings(watcher);
+            Assert.True(settings.LastStatusNotificationTime >= now.AddSeconds(-1));
+            Assert.True(settings.LastAlarmNotificationTime >= now.AddSeconds(-1));
+        }
+
+        private string AddWatcher(string name, Chamber chamber, int smtpPort)
+        {
+            var user = new UserIdentity(name, PasswordHashManager.CreateHash("secret")) { Chambers = new List<string> { chamber.Id.ToString() } };
+            user.AddClaim("user");
+            store.AddUser(user);
+            store.SaveEmailNotificationSettings(new EmailNotificationSettings
+            {
+                UserId = user.UserId.ToString(),
+                NotificationEmail1 = name + "@example.test",
+                NotificationsEnabled = true,
+                StatusUpdateFrequency = NotificationSchedule.HourlyMinutes,
+                AlarmNotificationFrequency = 60,
+                MaxAlarmEmails = 2,
+                SmtpHost = "127.0.0.1",
+                SmtpPort = smtpPort
+            });
+            return user.UserId.ToString();
+        }
+    }
+}
