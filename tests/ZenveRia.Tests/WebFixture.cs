@@ -64,6 +64,21 @@ namespace ZenveRia.Tests
             return new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };
         }
 
+        // A visitor signed in as the first administrator
+        public async Task<HttpClient> Admin()
+        {
+            HttpClient visitor = NewVisitor();
+            await SignIn(visitor, "admin", "admin");
+            return visitor;
+        }
+
+        // Posts a form, with the visitor's CSRF token
+        public static async Task<HttpResponseMessage> PostForm(HttpClient visitor, string url, Dictionary<string, string> fields)
+        {
+            fields["NCSRF"] = await Token(visitor, "/account/login");
+            return await visitor.PostAsync(url, new FormUrlEncodedContent(fields));
+        }
+
         // The NCSRF token of the form on the page
         public static async Task<string> Token(HttpClient visitor, string page)
         {
