@@ -28,6 +28,21 @@ namespace ZenveRia.Tests
             store = mongo.NewDataStore();
             broker = new CoreStompBrokerService(NullLogger<CoreStompBrokerService>.Instance, new CoreServiceConfig(Configuration("CoreService:StompPort", port.ToString())));
             broker.StartAsync(CancellationToken.None).Wait();
+            // The broker starts listening on a thread of its own
+            SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                    {
+                        return true;
+                    }
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }, TimeSpan.FromSeconds(10));
         }
 
         public void Dispose()

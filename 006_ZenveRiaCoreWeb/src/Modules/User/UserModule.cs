@@ -272,7 +272,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 
 						list.Add(toAdd);
 					} catch(Exception ex) {
-						log.Error(ex, "Failed to add chamber with id " + ch.Id.ToString() + " to chamber list");
+						log.Error(ex, "Failed to add chamber with id " + chamberId + " to chamber list");
 					}
 
 				}
