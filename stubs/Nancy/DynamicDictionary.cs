@@ -20,11 +20,7 @@ namespace Nancy
                 values.TryGetValue(name, out value);
                 return new DynamicDictionaryValue(value);
             }
-            set
-            {
-                var wrapped = value as DynamicDictionaryValue;
-                values[name] = wrapped != null ? wrapped.Value : (object)value;
-            }
+            set { values[name] = (object)value; }
         }
 
         public IEnumerable<string> Keys
@@ -42,11 +38,6 @@ namespace Nancy
         {
             this[binder.Name] = value;
             return true;
-        }
-
-        public override IEnumerable<string> GetDynamicMemberNames()
-        {
-            return values.Keys;
         }
 
         internal object GetRaw(string name)
@@ -83,37 +74,18 @@ namespace Nancy
         }
 
         // An absent value converts to string.Empty (not null), so that the callers' `form["X"] ?? string.Empty`
-        // (where `??` never fires, the value object itself being non-null) still yields an empty string.
+        // (where `??` never fires, the value object itself being non-null) still yields an empty string. A
+        // comparison with a string (`id != x.Id`) goes through this conversion too.
         public static implicit operator string(DynamicDictionaryValue value)
         {
-            if (value is null || value.Value == null)
+            if (value.Value == null)
             {
                 return string.Empty;
             }
             return Convert.ToString(value.Value, CultureInfo.InvariantCulture);
         }
 
-        public static bool operator ==(DynamicDictionaryValue left, string right)
-        {
-            return string.Equals(left is null || left.Value == null ? null : (string)left, right, StringComparison.Ordinal);
-        }
-
-        public static bool operator !=(DynamicDictionaryValue left, string right)
-        {
-            return !(left == right);
-        }
-
-        public override bool Equals(object obj)
-        {
-            var other = obj as DynamicDictionaryValue;
-            return Equals(Value, other is null ? obj : other.Value);
-        }
-
-        public override int GetHashCode()
-        {
-            return Value == null ? 0 : Value.GetHashCode();
-        }
-
+        // For concatenation and interpolation (`"id " + x.Id`).
         public override string ToString()
         {
             return this;

@@ -31,10 +31,6 @@ namespace Nancy.Authentication.Forms
 
         public static void Enable(IPipelines pipelines, FormsAuthenticationConfiguration configuration)
         {
-            if (configuration == null || string.IsNullOrEmpty(configuration.RedirectUrl) || configuration.UserMapper == null)
-            {
-                throw new ArgumentException("Forms authentication needs a RedirectUrl and a UserMapper.", nameof(configuration));
-            }
             pipelines.BeforeRequest.Add(context =>
             {
                 context.LoginRedirectUrl = configuration.RedirectUrl;
@@ -79,13 +75,11 @@ namespace Nancy.Authentication.Forms
 
     public static class FormsAuthenticationModuleExtensions
     {
-        /// <summary>Sets the cookie (a session cookie when no expiry) and goes to the local returnUrl, else fallbackRedirectUrl.</summary>
-        public static Response LoginAndRedirect(this NancyModule module, Guid userIdentifier, DateTime? cookieExpiry = null, string fallbackRedirectUrl = "/")
+        /// <summary>Sets the cookie (a session cookie when no expiry) and goes to the local returnUrl, else "/".</summary>
+        public static Response LoginAndRedirect(this NancyModule module, Guid userIdentifier, DateTime? cookieExpiry)
         {
-            var context = module.Context;
-            string returnUrl = context.Request.Query["returnUrl"];
-            var target = IsLocal(returnUrl) ? returnUrl : fallbackRedirectUrl;
-            var response = new RedirectResponse(context.ResolvePath(target));
+            string returnUrl = module.Request.Query["returnUrl"];
+            var response = new RedirectResponse(IsLocal(returnUrl) ? returnUrl : "/");
             var cookie = FormsAuthentication.CookieName + "=" + FormsAuthentication.MakeCookie(userIdentifier) + "; Path=/; HttpOnly; SameSite=Lax";
             if (cookieExpiry.HasValue)
             {
@@ -102,10 +96,10 @@ namespace Nancy.Authentication.Forms
             return response;
         }
 
+        /// <summary>A path on this site: "/x", not "//host/x" or "/\host/x" (no open redirect).</summary>
         private static bool IsLocal(string url)
         {
-            return !string.IsNullOrEmpty(url)
-                && ((url[0] == '/' && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'))) || url.StartsWith("~/", StringComparison.Ordinal));
+            return !string.IsNullOrEmpty(url) && url[0] == '/' && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'));
         }
     }
 }

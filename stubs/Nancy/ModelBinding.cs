@@ -1,14 +1,11 @@
 // Stand-in for Nancy 1.x's Nancy.ModelBinding (not served here): this.Bind<T>() and `T x = this.Bind();` from
-// a JSON body (Newtonsoft) or from the form fields, route parameters and query, by property name ignoring case.
+// a JSON body (Newtonsoft) or from the form fields, by property name ignoring case.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Dynamic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Newtonsoft.Json;
 
 namespace Nancy.ModelBinding
@@ -48,103 +45,47 @@ namespace Nancy.ModelBinding
         internal static object Bind(NancyContext context, Type type)
         {
             var request = context.Request;
-            if (request.ContentType != null && request.ContentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (request.ContentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 request.Body.Position = 0;
-                var json = new StreamReader(request.Body).ReadToEnd();
-                request.Body.Position = 0;
-                var bound = string.IsNullOrWhiteSpace(json) ? null : JsonConvert.DeserializeObject(json, type);
-                return bound ?? Activator.CreateInstance(type);
+                return JsonConvert.DeserializeObject(new StreamReader(request.Body).ReadToEnd(), type);
             }
 
             var model = Activator.CreateInstance(type);
-            foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            foreach (var property in type.GetProperties().Where(p => p.GetSetMethod() != null))
             {
-                if (property.SetMethod == null || !property.SetMethod.IsPublic || property.GetIndexParameters().Length > 0)
+                List<string> values;
+                if (request.FormValues.TryGetValue(property.Name, out values))
                 {
-                    continue;
-                }
-                var values = Lookup(context, property.Name);
-                if (values == null)
-                {
-                    continue;
-                }
-                object value;
-                if (TryConvert(values, property.PropertyType, out value))
-                {
-                    property.SetValue(model, value);
+                    var value = Convert(values, property.PropertyType);
+                    if (value != null)
+                    {
+                        property.SetValue(model, value);
+                    }
                 }
             }
             return model;
         }
 
-        private static List<string> Lookup(NancyContext context, string name)
+        /// <summary>The property's value, or null (property left as constructed) for an empty field.</summary>
+        private static object Convert(List<string> values, Type type)
         {
-            List<string> values;
-            if (context.Request.FormValues.TryGetValue(name, out values))
-            {
-                return values;
-            }
-            foreach (var source in new[] { context.Parameters, (DynamicDictionary)context.Request.Query })
-            {
-                var raw = source == null ? null : source.GetRaw(name);
-                if (raw != null)
-                {
-                    return new List<string> { Convert.ToString(raw, CultureInfo.InvariantCulture) };
-                }
-            }
-            return null;
-        }
-
-        private static bool TryConvert(List<string> values, Type type, out object result)
-        {
-            result = null;
             var target = Nullable.GetUnderlyingType(type) ?? type;
-            try
+            if (target == typeof(string))
             {
-                if (target == typeof(string))
-                {
-                    result = string.Join(",", values);
-                    return true;
-                }
-                if (target == typeof(bool))
-                {
-                    // A checkbox: "on", "true", or "true,false" (checkbox plus hidden field).
-                    result = values.Any(v => v == "on" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase));
-                    return true;
-                }
-                if (target.IsArray && target.GetElementType() == typeof(string))
-                {
-                    result = values.ToArray();
-                    return true;
-                }
-                if (target.IsGenericType && target.GetGenericArguments()[0] == typeof(string) && target.IsAssignableFrom(typeof(List<string>)))
-                {
-                    result = values.ToList();
-                    return true;
-                }
-                var text = values.FirstOrDefault();
-                if (string.IsNullOrWhiteSpace(text))
-                {
-                    return false;
-                }
-                if (target == typeof(DateTime))
-                {
-                    result = DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces);
-                    return true;
-                }
-                var converter = TypeDescriptor.GetConverter(target);
-                if (converter.CanConvertFrom(typeof(string)) && !(converter is CollectionConverter))
-                {
-                    result = converter.ConvertFromInvariantString(text.Trim());
-                    return true;
-                }
+                return string.Join(",", values);
             }
-            catch (Exception)
+            if (target == typeof(bool))
             {
-                // A value that does not convert leaves the property as constructed.
+                // A checkbox: "on", "true", or "true,false" (checkbox plus hidden field).
+                return values.Any(v => v == "on" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase));
             }
-            return false;
+            if (target == typeof(string[]))
+            {
+                return values.ToArray();
+            }
+            // int, long, DateTime
+            return string.IsNullOrWhiteSpace(values[0]) ? null : System.Convert.ChangeType(values[0], target, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -2,6 +2,7 @@
 // HttpListener request by Nancy.Hosting.Self.NancyHost.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using Nancy.Responses;
 using Nancy.Security;
@@ -10,10 +11,9 @@ namespace Nancy
 {
     public class NancyContext
     {
-        internal NancyContext(Request request, string basePath)
+        internal NancyContext(Request request)
         {
             Request = request;
-            BasePath = basePath;
         }
 
         public Request Request { get; }
@@ -21,10 +21,6 @@ namespace Nancy
         public IUserIdentity CurrentUser { get; set; }
 
         // The engine's own state for one request.
-        internal string BasePath { get; }
-
-        internal DynamicDictionary Parameters { get; set; }
-
         internal Response Response { get; set; }
 
         internal string LoginRedirectUrl { get; set; }
@@ -42,9 +38,9 @@ namespace Nancy
         /// <summary>"~/x" to the site root, as Nancy resolves it.</summary>
         internal string ResolvePath(string path)
         {
-            if (path != null && path.StartsWith("~", StringComparison.Ordinal))
+            if (path.StartsWith("~", StringComparison.Ordinal))
             {
-                return BasePath + "/" + path.Substring(1).TrimStart('/');
+                return "/" + path.Substring(1).TrimStart('/');
             }
             return path;
         }
@@ -54,7 +50,7 @@ namespace Nancy
     {
         internal Request(string method, string path, string queryString, DynamicDictionary query, DynamicDictionary form,
             Dictionary<string, List<string>> formValues, Stream body, string contentType,
-            IDictionary<string, string> headers, IDictionary<string, string> cookies)
+            NameValueCollection headers, IDictionary<string, string> cookies)
         {
             Method = method;
             Path = path;
@@ -85,7 +81,7 @@ namespace Nancy
 
         internal string ContentType { get; }
 
-        internal IDictionary<string, string> Headers { get; }
+        internal NameValueCollection Headers { get; }
 
         internal IDictionary<string, string> Cookies { get; }
     }

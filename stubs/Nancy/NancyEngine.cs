@@ -3,18 +3,12 @@
 // route's module (built anew by the container) with its checks and handler, and the after-hooks.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Reflection.Metadata;
-using System.Reflection.PortableExecutable;
-using System.Runtime.Loader;
 using Nancy.Bootstrapper;
 using Nancy.Conventions;
 using Nancy.Routing;
 using Nancy.Security;
 using Nancy.TinyIoc;
-using Newtonsoft.Json;
 
 namespace Nancy
 {
@@ -32,14 +26,7 @@ namespace Nancy
             this.conventions = conventions;
             foreach (var moduleType in FindModuleTypes())
             {
-                try
-                {
-                    routes.Add(((NancyModule)container.Resolve(moduleType)).Routes);
-                }
-                catch (Exception e)
-                {
-                    Log("module " + moduleType.FullName + " left out: " + e.Message);
-                }
+                routes.Add(((NancyModule)container.Resolve(moduleType)).Routes);
             }
         }
 
@@ -50,22 +37,14 @@ namespace Nancy
 
         internal Response Handle(NancyContext context)
         {
-            var request = context.Request;
-            if (request.Method == "GET" || request.Method == "HEAD")
+            if (context.Request.Method == "GET")
             {
                 foreach (var convention in conventions.StaticContentsConventions)
                 {
-                    try
+                    var staticResponse = convention(context, AppContext.BaseDirectory);
+                    if (staticResponse != null)
                     {
-                        var staticResponse = convention(context, AppContext.BaseDirectory);
-                        if (staticResponse != null)
-                        {
-                            return staticResponse;
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        Log("static content convention failed for " + request.Path + ": " + e.Message);
+                        return staticResponse;
                     }
                 }
             }
@@ -92,25 +71,17 @@ namespace Nancy
             }
 
             context.Response = response;
-            try
+            foreach (var hook in pipelines.AfterRequest)
             {
-                foreach (var hook in pipelines.AfterRequest)
-                {
-                    hook(context);
-                }
-            }
-            catch (Exception e)
-            {
-                context.Response = Error(context, e);
+                hook(context);
             }
             return context.Response;
         }
 
         private Response Dispatch(NancyContext context)
         {
-            var method = context.Request.Method == "HEAD" ? "GET" : context.Request.Method;
             DynamicDictionary parameters;
-            var cached = routes.Resolve(method, context.Request.Path, out parameters);
+            var cached = routes.Resolve(context.Request.Method, context.Request.Path, out parameters);
             if (cached == null)
             {
                 return Response.Text("Not Found", "text/plain; charset=utf-8").WithStatusCode(HttpStatusCode.NotFound);
@@ -118,12 +89,7 @@ namespace Nancy
 
             var module = (NancyModule)container.Resolve(cached.ModuleType);
             var route = module.Routes.Find(r => r.Method == cached.Method && r.Key == cached.Key);
-            if (route == null)
-            {
-                return Response.Text("Not Found", "text/plain; charset=utf-8").WithStatusCode(HttpStatusCode.NotFound);
-            }
             module.Context = context;
-            context.Parameters = parameters;
             try
             {
                 foreach (var check in module.Before)
@@ -142,16 +108,9 @@ namespace Nancy
             }
         }
 
+        /// <summary>What the handlers return: a Response, a string (HTML) or an HttpStatusCode.</summary>
         private static Response ToResponse(object result)
         {
-            if (result == null)
-            {
-                return new Response();
-            }
-            if (result is Response response)
-            {
-                return response;
-            }
             if (result is string text)
             {
                 return text;
@@ -160,15 +119,7 @@ namespace Nancy
             {
                 return statusCode;
             }
-            if (result is int code)
-            {
-                return (HttpStatusCode)code;
-            }
-            if (result is DynamicDictionaryValue value)
-            {
-                return (string)value;
-            }
-            return Response.Text(JsonConvert.SerializeObject(result), "application/json; charset=utf-8");
+            return (Response)result;
         }
 
         private static Response Error(NancyContext context, Exception e)
@@ -177,74 +128,15 @@ namespace Nancy
             return Response.Text("Internal Server Error", "text/plain; charset=utf-8").WithStatusCode(HttpStatusCode.InternalServerError);
         }
 
-        /// <summary>Non-abstract NancyModule subclasses of the loaded assemblies and of those beside the program that reference Nancy.</summary>
+        /// <summary>Non-abstract NancyModule subclasses of the loaded assemblies that reference Nancy (the modules'
+        /// assembly is loaded: the Bootstrapper comes from it).</summary>
         private static IEnumerable<Type> FindModuleTypes()
         {
-            var nancy = typeof(NancyModule).Assembly;
-            var loaded = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name), StringComparer.OrdinalIgnoreCase);
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
-            {
-                if (!loaded.Contains(Path.GetFileNameWithoutExtension(file)) && ReferencesNancy(file))
-                {
-                    try
-                    {
-                        Assembly.Load(AssemblyName.GetAssemblyName(file));
-                    }
-                    catch (Exception)
-                    {
-                        try
-                        {
-                            AssemblyLoadContext.Default.LoadFromAssemblyPath(file);
-                        }
-                        catch (Exception e)
-                        {
-                            Log("could not load " + file + ": " + e.Message);
-                        }
-                    }
-                }
-            }
-
-            var found = new List<Type>();
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (assembly.IsDynamic || (assembly != nancy && !assembly.GetReferencedAssemblies().Any(n => n.Name == nancy.GetName().Name)))
-                {
-                    continue;
-                }
-                Type[] types;
-                try
-                {
-                    types = assembly.GetTypes();
-                }
-                catch (ReflectionTypeLoadException e)
-                {
-                    types = e.Types.Where(t => t != null).ToArray();
-                }
-                found.AddRange(types.Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && typeof(NancyModule).IsAssignableFrom(t)));
-            }
-            return found;
-        }
-
-        private static bool ReferencesNancy(string file)
-        {
-            try
-            {
-                using (var stream = File.OpenRead(file))
-                using (var pe = new PEReader(stream))
-                {
-                    if (!pe.HasMetadata)
-                    {
-                        return false;
-                    }
-                    var metadata = pe.GetMetadataReader();
-                    return metadata.IsAssembly && metadata.AssemblyReferences
-                        .Any(h => metadata.GetString(metadata.GetAssemblyReference(h).Name) == "Nancy");
-                }
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            var nancy = typeof(NancyModule).Assembly.GetName().Name;
+            return AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(n => n.Name == nancy))
+                .SelectMany(a => a.GetTypes())
+                .Where(t => !t.IsAbstract && typeof(NancyModule).IsAssignableFrom(t));
         }
     }
 }

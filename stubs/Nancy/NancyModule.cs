@@ -16,7 +16,7 @@ namespace Nancy
 
         protected NancyModule(string modulePath)
         {
-            ModulePath = modulePath ?? string.Empty;
+            ModulePath = modulePath;
             Get = new RouteBuilder("GET", this);
             Post = new RouteBuilder("POST", this);
             Response = new ResponseFormatter(this);
@@ -32,7 +32,7 @@ namespace Nancy
 
         public Request Request
         {
-            get { return Context == null ? null : Context.Request; }
+            get { return Context.Request; }
         }
 
         public ResponseFormatter Response { get; }
@@ -61,18 +61,7 @@ namespace Nancy
 
             public Func<dynamic, dynamic> this[string path]
             {
-                get
-                {
-                    var pattern = Route.Pattern(module.ModulePath, path);
-                    var route = module.Routes.Find(r => r.Method == method && string.Equals(r.Key, pattern, StringComparison.OrdinalIgnoreCase));
-                    return route == null ? null : route.Handler;
-                }
-                set
-                {
-                    var route = new Route(method, module.ModulePath, path, module.GetType(), value);
-                    module.Routes.RemoveAll(r => r.Method == method && string.Equals(r.Key, route.Key, StringComparison.OrdinalIgnoreCase));
-                    module.Routes.Add(route);
-                }
+                set { module.Routes.Add(new Route(method, module.ModulePath, path, module.GetType(), value)); }
             }
         }
 

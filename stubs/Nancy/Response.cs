@@ -35,7 +35,7 @@ namespace Nancy
 
         public Action<Stream> Contents { get; set; }
 
-        public IDictionary<string, string> Headers { get; set; }
+        public IDictionary<string, string> Headers { get; }
 
         public HttpStatusCode StatusCode { get; set; }
 
@@ -56,7 +56,7 @@ namespace Nancy
 
         public static implicit operator Response(HttpStatusCode statusCode)
         {
-            return new Response { StatusCode = statusCode, Contents = stream => { } };
+            return new Response { StatusCode = statusCode };
         }
 
         public static implicit operator Response(string contents)
@@ -66,7 +66,7 @@ namespace Nancy
 
         internal static Response Text(string contents, string contentType)
         {
-            var bytes = Encoding.UTF8.GetBytes(contents ?? string.Empty);
+            var bytes = Encoding.UTF8.GetBytes(contents);
             return new Response
             {
                 ContentType = contentType,
@@ -87,19 +87,12 @@ namespace Nancy
 
         public Response AsRedirect(string location, RedirectResponse.RedirectType type = RedirectResponse.RedirectType.SeeOther)
         {
-            var context = module.Context;
-            return new RedirectResponse(context != null ? context.ResolvePath(location) : location, type);
+            return new RedirectResponse(module.Context.ResolvePath(location));
         }
 
-        public Response AsText(string contents)
+        public Response AsText(string contents, string contentType = "text/plain")
         {
-            return AsText(contents, "text/plain");
-        }
-
-        public Response AsText(string contents, string contentType)
-        {
-            var withCharset = contentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? contentType : contentType + "; charset=utf-8";
-            return Response.Text(contents, withCharset);
+            return Response.Text(contents, contentType + "; charset=utf-8");
         }
 
         public Response AsJson(object model, HttpStatusCode statusCode = HttpStatusCode.OK)
@@ -118,47 +111,26 @@ namespace Nancy.Responses
             SeeOther
         }
 
-        public RedirectResponse(string location, RedirectType type = RedirectType.SeeOther)
+        public RedirectResponse(string location)
         {
             StatusCode = HttpStatusCode.SeeOther;
-            ContentType = "text/html";
             Headers["Location"] = location;
         }
     }
 
-    /// <summary>Serves the manifest resource resourcePath + "." + name, or 404 when it is absent.</summary>
+    /// <summary>Serves the manifest resource resourcePath + "." + name (the embedded Content holds only images/*.png).</summary>
     public class EmbeddedFileResponse : Response
     {
-        private static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            { ".css", "text/css" }, { ".js", "application/javascript" }, { ".json", "application/json" },
-            { ".map", "application/json" }, { ".html", "text/html" }, { ".htm", "text/html" }, { ".txt", "text/plain" },
-            { ".xml", "text/xml" }, { ".png", "image/png" }, { ".jpg", "image/jpeg" }, { ".jpeg", "image/jpeg" },
-            { ".gif", "image/gif" }, { ".svg", "image/svg+xml" }, { ".ico", "image/x-icon" }, { ".woff", "font/woff" },
-            { ".woff2", "font/woff2" }, { ".ttf", "font/ttf" }, { ".otf", "font/otf" }, { ".eot", "application/vnd.ms-fontobject" }
-        };
-
         public EmbeddedFileResponse(Assembly assembly, string resourcePath, string name)
         {
-            string contentType;
-            ContentType = ContentTypes.TryGetValue(Path.GetExtension(name), out contentType) ? contentType : "application/octet-stream";
+            ContentType = Path.GetExtension(name) == ".png" ? "image/png" : "application/octet-stream";
 
-            byte[] bytes = null;
+            var buffer = new MemoryStream();
             using (var stream = assembly.GetManifestResourceStream(resourcePath + "." + name))
             {
-                if (stream != null)
-                {
-                    var buffer = new MemoryStream();
-                    stream.CopyTo(buffer);
-                    bytes = buffer.ToArray();
-                }
+                stream.CopyTo(buffer);
             }
-
-            if (bytes == null)
-            {
-                StatusCode = HttpStatusCode.NotFound;
-                return;
-            }
+            var bytes = buffer.ToArray();
             Contents = stream => stream.Write(bytes, 0, bytes.Length);
         }
     }

@@ -32,14 +32,9 @@ namespace Nancy.Routing
         /// <summary>Literal segments: the more, the better a match (so "/a/b" beats "/a/{x}").</summary>
         internal int Literals { get; }
 
-        internal static string Pattern(string modulePath, string path)
-        {
-            return "/" + string.Join("/", Split(modulePath + "/" + path));
-        }
-
         internal static string[] Split(string path)
         {
-            return (path ?? string.Empty).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            return path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>The captured parameters when the request's path segments match, else null.</summary>
@@ -87,7 +82,7 @@ namespace Nancy.Routing
             parameters = null;
             foreach (var route in routes)
             {
-                if (!string.Equals(route.Method, method, StringComparison.OrdinalIgnoreCase))
+                if (route.Method != method)
                 {
                     continue;
                 }

@@ -22,8 +22,7 @@ namespace Nancy.Security
     {
         public static bool HasClaim(this IUserIdentity user, string requiredClaim)
         {
-            return user != null && user.Claims != null
-                && user.Claims.Any(c => string.Equals(c, requiredClaim, StringComparison.OrdinalIgnoreCase));
+            return user.Claims.Any(c => string.Equals(c, requiredClaim, StringComparison.OrdinalIgnoreCase));
         }
 
         public static bool HasAnyClaim(this IUserIdentity user, IEnumerable<string> requiredClaims)
@@ -54,14 +53,12 @@ namespace Nancy.Security
 
         public static void RequiresClaims(this NancyModule module, IEnumerable<string> requiredClaims)
         {
-            var claims = requiredClaims.ToList();
-            Require(module, user => user != null && claims.All(c => user.HasClaim(c)));
+            Require(module, user => user != null && requiredClaims.All(c => user.HasClaim(c)));
         }
 
         public static void RequiresAnyClaim(this NancyModule module, IEnumerable<string> requiredClaims)
         {
-            var claims = requiredClaims.ToList();
-            Require(module, user => user != null && user.HasAnyClaim(claims));
+            Require(module, user => user != null && user.HasAnyClaim(requiredClaims));
         }
 
         private static void Require(NancyModule module, Func<IUserIdentity, bool> allowed)
@@ -83,21 +80,15 @@ namespace Nancy.Security
             {
                 return HttpStatusCode.Forbidden;
             }
-            if (context.LoginRedirectUrl == null)
-            {
-                return (HttpStatusCode)401;
-            }
             var request = context.Request;
-            var returnUrl = context.BasePath + request.Path + (string.IsNullOrEmpty(request.QueryString) ? string.Empty : "?" + request.QueryString);
-            var target = context.ResolvePath(context.LoginRedirectUrl);
-            return new RedirectResponse(target + (target.Contains("?") ? "&" : "?") + "returnUrl=" + Uri.EscapeDataString(returnUrl));
+            var returnUrl = request.Path + (string.IsNullOrEmpty(request.QueryString) ? string.Empty : "?" + request.QueryString);
+            return new RedirectResponse(context.ResolvePath(context.LoginRedirectUrl) + "?returnUrl=" + Uri.EscapeDataString(returnUrl));
         }
     }
 
     internal sealed class SecurityDeniedException : Exception
     {
         internal SecurityDeniedException(bool notSignedIn)
-            : base(notSignedIn ? "Not signed in." : "Lacking a required claim.")
         {
             NotSignedIn = notSignedIn;
         }
@@ -107,10 +98,6 @@ namespace Nancy.Security
 
     public class CsrfValidationException : Exception
     {
-        public CsrfValidationException(string message)
-            : base(message)
-        {
-        }
     }
 
     /// <summary>
@@ -126,7 +113,7 @@ namespace Nancy.Security
             pipelines.BeforeRequest.Add(context =>
             {
                 string token;
-                if (context.Request.Cookies.TryGetValue(Name, out token) && !string.IsNullOrEmpty(token))
+                if (context.Request.Cookies.TryGetValue(Name, out token))
                 {
                     context.CsrfToken = token;
                 }
@@ -139,7 +126,7 @@ namespace Nancy.Security
             });
             pipelines.AfterRequest.Add(context =>
             {
-                if (context.CsrfTokenIsNew && context.Response != null)
+                if (context.CsrfTokenIsNew)
                 {
                     context.Response.Cookies.Add(Name + "=" + context.CsrfToken + "; Path=/; HttpOnly; SameSite=Lax");
                 }
@@ -154,15 +141,12 @@ namespace Nancy.Security
             var posted = ((DynamicDictionary)request.Form).GetRaw(Name) as string;
             if (string.IsNullOrEmpty(posted))
             {
-                request.Headers.TryGetValue(Name, out posted);
+                posted = request.Headers[Name];
             }
-            if (string.IsNullOrEmpty(cookie) || string.IsNullOrEmpty(posted))
+            if (string.IsNullOrEmpty(cookie) || string.IsNullOrEmpty(posted)
+                || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(cookie), Encoding.UTF8.GetBytes(posted)))
             {
-                throw new CsrfValidationException("CSRF token missing.");
-            }
-            if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(cookie), Encoding.UTF8.GetBytes(posted)))
-            {
-                throw new CsrfValidationException("CSRF token does not match.");
+                throw new CsrfValidationException();
             }
         }
     }
