@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Extensions.Configuration;
@@ -19,7 +18,7 @@ namespace ZenveRia.Tests
     {
         private readonly MongoFixture mongo;
         private readonly DataStore store;
-        private readonly int port = FreePort();
+        private readonly int port = WebFixture.FreePort();
         private readonly CoreStompBrokerService broker;
 
         public StompTests(MongoFixture mongo)
@@ -91,7 +90,7 @@ namespace ZenveRia.Tests
         public void TheDataServiceServesATlsSession()
         {
             string customerId = store.AddCustomer("Acme " + Guid.NewGuid()).Id;
-            int tlsPort = FreePort();
+            int tlsPort = WebFixture.FreePort();
             var config = new DataServiceConfig(Configuration("DataService:IsSecure", "true", "DataService:ServerPort", tlsPort.ToString()));
             var service = new DataService(config);
             service.Start();
@@ -127,15 +126,6 @@ namespace ZenveRia.Tests
                 values[keysAndValues[i]] = keysAndValues[i + 1];
             }
             return new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int free = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return free;
         }
     }
 }
