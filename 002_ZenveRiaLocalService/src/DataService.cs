@@ -86,7 +86,7 @@ namespace ZenveRia.Local.Service
 
         public void Dispose()
         {
-            foreach(var client in clients)
+            foreach(var client in new List<DataServiceClient>(clients))
             {
                 client.Dispose();
             }
@@ -120,7 +120,7 @@ namespace ZenveRia.Local.Service
 
                             var client = new DataServiceClient(ConnectionString, ExpirationDays, SocketTimeout, sslCertificate, socket, ClientDisconnected);
 
-                            clients.Add(client);
+                            lock (clients) { clients.Add(client); }
 
                             Task.Factory.StartNew(client.DoSsl);
 
@@ -132,7 +132,7 @@ namespace ZenveRia.Local.Service
 
                             var client = new DataServiceClient(ConnectionString, ExpirationDays, SocketTimeout, socket, ClientDisconnected);
 
-                            clients.Add(client);
+                            lock (clients) { clients.Add(client); }
 
                             Task.Factory.StartNew(client.Do);
 
@@ -162,7 +162,7 @@ namespace ZenveRia.Local.Service
             if (client != null)
             {
                 client.Dispose();
-                clients.Remove(client);
+                lock (clients) { clients.Remove(client); }
             }
         }
 
@@ -201,59 +201,73 @@ namespace ZenveRia.Local.Service
 
         public void Do()
         {
-            log.Info("Non SSL");
-            log.Info("Creating network stream");
-
-            var stream = new NetworkStream(socket);
             try
             {
-                using (var servicer = new Core.Service.StompServicer(connectionString!, expirationDays))
+                log.Info("Non SSL");
+                log.Info("Creating network stream");
+
+                var stream = new NetworkStream(socket);
+                try
                 {
-                    servicer.Run(stream);
+                    using (var servicer = new Core.Service.StompServicer(connectionString!, expirationDays))
+                    {
+                        servicer.Run(stream);
+                    }
                 }
+                finally
+                {
+                    log.Info("Disposing network stream");
+                    stream.Dispose();
+                }
+
+                log.Info("Begin socket shutdown");
+                socket.Shutdown(SocketShutdown.Both);
+                socket.Close();
+                log.Info("End socket shutdown");
             }
             finally
             {
-                log.Info("Disposing network stream");
-                stream.Dispose();
+                doDisconnect(this);
             }
-
-            log.Info("Begin socket shutdown");
-            socket.Shutdown(SocketShutdown.Both);
-            socket.Close();
-            log.Info("End socket shutdown");
         }
 
         public void DoSsl()
         {
-            log.Info("SSL");
-            log.Info("Creating network stream");
-
-            using (var stream = new NetworkStream(socket))
+            try
             {
+                log.Info("SSL");
                 log.Info("Creating network stream");
 
-                using (var sslStream = new System.Net.Security.SslStream(stream, false))
+                using (var stream = new NetworkStream(socket))
                 {
-                    try
-                    {
-                        sslStream.AuthenticateAsServer(sslCertificate, false, System.Security.Authentication.SslProtocols.Tls12, true);
+                    log.Info("Creating network stream");
 
-                        using (var servicer = new Core.Service.StompServicer(connectionString!, expirationDays))
+                    using (var sslStream = new System.Net.Security.SslStream(stream, false))
+                    {
+                        try
                         {
-                            servicer.Run(sslStream);
+                            sslStream.AuthenticateAsServer(sslCertificate, false, System.Security.Authentication.SslProtocols.Tls12, true);
+
+                            using (var servicer = new Core.Service.StompServicer(connectionString!, expirationDays))
+                            {
+                                servicer.Run(sslStream);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            log.Info("Exception: " + e.GetType());
+                            log.Info("Message: " + e.Message);
                         }
                     }
-                    catch (Exception e)
-                    {
-                        log.Info("Exception: " + e.GetType());
-                        log.Info("Message: " + e.Message);
-                    }
                 }
-            }
 
-            socket.Shutdown(SocketShutdown.Both);
-            socket.Close();
+                socket.Shutdown(SocketShutdown.Both);
+                socket.Close();
+            }
+            finally
+            {
+                doDisconnect(this);
+            }
         }
 
         public void Dispose()
