@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using PasswordHashTool;
 using Xunit;
 using ZenveRia.Core.Data;
@@ -28,9 +29,9 @@ namespace ZenveRia.Tests
             DateTime now = DateTime.UtcNow;
 
             // Notified a moment ago: nothing is due
-            string quiet = AddWatcher("quiet", chamber, smtpPort);
+            string quiet = AddWatcher(store, "quiet", chamber, smtpPort);
             store.UpdateEmailNotificationTimestamps(quiet, now, now);
-            string watcher = AddWatcher("watcher", chamber, smtpPort);
+            string watcher = AddWatcher(store, "watcher", chamber, smtpPort);
 
             var service = new EmailNotificationService(store);
             using (var smtp = new SmtpListener(smtpPort))
@@ -56,7 +57,38 @@ namespace ZenveRia.Tests
             Assert.True(settings.LastAlarmNotificationTime >= now.AddSeconds(-1));
         }
 
-        private string AddWatcher(string name, Chamber chamber, int smtpPort)
+        [Fact]
+        public void TheStatusEmailIsRecordedWhenTheAlarmEmailFails()
+        {
+            // A store of its own: the service serves every user of its store
+            using var mongo = new MongoFixture();
+            DataStore store = mongo.NewDataStore();
+            Chamber chamber = store.AddChamber("CUST01", "123456");
+            SampleChamber.Configure(store, chamber);
+            store.AddChamberData(chamber, SampleChamber.Line(DateTime.UtcNow, 25, 100, "HIGH"));
+            int smtpPort = WebFixture.FreePort();
+            string watcher = AddWatcher(store, "watcher", chamber, smtpPort);
+
+            var service = new EmailNotificationService(store);
+            using (var smtp = new SmtpListener(smtpPort, "Subject: ZenveRia ALARM"))
+            {
+                service.Start();
+                Assert.True(smtp.Messages.TryTake(out string mail, TimeSpan.FromSeconds(20)));
+                Assert.Contains("Subject: ZenveRia Status: watcher", mail);
+                EmailNotificationSettings settings = store.GetEmailNotificationSettings(watcher);
+                for (int i = 0; i < 100 && settings.LastStatusNotificationTime == null; i++)
+                {
+                    Thread.Sleep(100);
+                    settings = store.GetEmailNotificationSettings(watcher);
+                }
+                service.Stop();
+
+                Assert.NotNull(settings.LastStatusNotificationTime);
+                Assert.Null(settings.LastAlarmNotificationTime);
+            }
+        }
+
+        private static string AddWatcher(DataStore store, string name, Chamber chamber, int smtpPort)
         {
             var user = new UserIdentity(name, PasswordHashManager.CreateHash("secret")) { Chambers = new List<string> { chamber.Id.ToString() } };
             user.AddClaim("user");

@@ -13,8 +13,12 @@ namespace ZenveRia.Tests
     {
         private readonly TcpListener listener;
 
-        public SmtpListener(int port)
+        private readonly string refused;
+
+        // A message holding the text refused is answered with an error and not kept
+        public SmtpListener(int port, string refused = null)
         {
+            this.refused = refused;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Task.Run(Serve);
@@ -41,6 +45,11 @@ namespace ZenveRia.Tests
                             while ((line = reader.ReadLine()) != ".")
                             {
                                 message.AppendLine(line);
+                            }
+                            if (refused != null && message.ToString().Contains(refused))
+                            {
+                                writer.WriteLine("554 refused");
+                                continue;
                             }
                             Messages.Add(message.ToString());
                         }

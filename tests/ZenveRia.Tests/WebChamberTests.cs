@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZenveRia.Core.Data;
+using ZenveRia.Core.Web.Services.Authentication;
 
 namespace ZenveRia.Tests
 {
@@ -40,20 +41,26 @@ namespace ZenveRia.Tests
             HttpClient admin = await web.Admin();
             Assert.Contains("name=\"RecordingResolution\"", await admin.GetStringAsync($"/Chamber/Edit/{id}/"));
 
-            HttpResponseMessage answer = await WebFixture.PostForm(admin, $"/Chamber/Edit/{id}/", new() { ["Id"] = id, ["Name"] = "Room 7",
+            HttpResponseMessage answer = await WebFixture.PostForm(admin, $"/Chamber/Edit/{id}/", new() { ["Id"] = id, ["Name"] = "Room <b>7</b>",
                 ["ChamberLinkUrl"] = "http://127.0.0.1:1/", ["RecordingResolution"] = "1", ["ExpirationDate"] = "2030-01-31" });
             Assert.Equal($"/Chamber/Details/{id}", answer.Headers.Location?.ToString());
             Chamber edited = store.GetChamber(id);
-            Assert.Equal(("Room 7", "http://127.0.0.1:1/", 1, new DateTime(2030, 1, 31)), (edited.Name, edited.LinkUrl, edited.RecordingResolution, edited.ExpirationDate.Date));
+            Assert.Equal(("Room <b>7</b>", "http://127.0.0.1:1/", 1, new DateTime(2030, 1, 31)), (edited.Name, edited.LinkUrl, edited.RecordingResolution, edited.ExpirationDate.Date));
+            // The list shows the name as text
+            Assert.Contains("Room &lt;b&gt;7&lt;/b&gt;", await admin.GetStringAsync("/Chamber/GetChambers"));
         }
 
         [Fact]
         public async Task TheChamberIsLockedAndUnlocked()
         {
             HttpClient admin = await web.Admin();
+            Assert.Contains($"action=\"/Chamber/Lock/{id}\"", await admin.GetStringAsync($"/Chamber/Details/{id}/"));
+            // A link followed (a GET) changes nothing
             await admin.GetAsync($"/Chamber/Lock/{id}/");
+            Assert.False(store.GetChamber(id).Locked);
+            await WebFixture.PostForm(admin, $"/Chamber/Lock/{id}/", new());
             Assert.True(store.GetChamber(id).Locked);
-            await admin.GetAsync($"/Chamber/Unlock/{id}/");
+            await WebFixture.PostForm(admin, $"/Chamber/Unlock/{id}/", new());
             Assert.False(store.GetChamber(id).Locked);
         }
 
@@ -63,6 +70,14 @@ namespace ZenveRia.Tests
             HttpResponseMessage answer = await WebFixture.PostForm(await web.Admin(), $"/Chamber/Delete/{id}/", new());
             Assert.Equal("/Chamber/Index", answer.Headers.Location?.ToString());
             Assert.Null(store.GetChamber(id));
+        }
+
+        [Fact]
+        public async Task AnotherUsersChambersAreListedToAdministratorsOnly()
+        {
+            UserIdentity user = WebJobs.NewUser(store, chamber.CustomerId, id);
+            Assert.Contains(id, await (await web.Admin()).GetStringAsync($"/Chamber/GetChambers/{user.UserId}"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await (await web.SignedIn(user)).GetAsync($"/Chamber/GetChambers/{WebJobs.Admin(store).UserId}")).StatusCode);
         }
 
         [Fact]
@@ -79,6 +94,10 @@ namespace ZenveRia.Tests
             JObject chart = await Post("/Chamber/GetChartData", new { chamberId = id, leftAxis = "Temperature", rightAxis = "None", minSlider = first, maxSlider = last });
             Assert.Equal(Enumerable.Repeat(25.0, 12), chart["data"][0].Select(p => (double)p["y"]));
             Assert.Equal(Enumerable.Range(0, 12).Select(m => (first + m * 60, 20 + m * 0.5)), chart["data"][1].Select(p => ((long)p["x"], (double)p["y"])));
+
+            // Without slider bounds the chart spans the stored minutes
+            JObject whole = await Post("/Chamber/GetChartData", new { chamberId = id, leftAxis = "Temperature", rightAxis = "None" });
+            Assert.Equal(first, whole["data"][1].Min(p => (long)p["x"]));
         }
 
         [Fact]
@@ -105,6 +124,8 @@ namespace ZenveRia.Tests
             Assert.Contains($"data-url=\"{chamber.LinkUrl}\"", await admin.GetStringAsync($"/Chamber/Control/{id}"));
             Assert.Equal(xml, await admin.GetStringAsync("/Chamber/ProxyDevice?url=" + Uri.EscapeDataString(chamber.LinkUrl)));
             Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/Chamber/ProxyDevice?url=file:///etc/passwd")).StatusCode);
+            // Only a chamber's device link is fetched
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync($"/Chamber/ProxyDevice?url=http://127.0.0.1:{WebFixture.FreePort()}/")).StatusCode);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
@@ -31,14 +32,14 @@ namespace ZenveRia.Tests
         public async Task AnExportIsCreatedAndListed()
         {
             HttpClient admin = await web.Admin();
-            string description = "Export " + Guid.NewGuid();
+            string guid = Guid.NewGuid().ToString(), description = $"Export <b>{guid}</b>";
             Assert.Contains($"<option value=\"{chamber.Id}\"", await admin.GetStringAsync("/Export/Index"));
 
             await WebFixture.PostForm(admin, "/Export/Create", new() { ["Description"] = description, ["ChamberId"] = chamber.Id.ToString(),
                 ["StartDate"] = "2025-06-02T08:03", ["EndDate"] = "2025-06-02T08:08" });
             ExportRequest export = store.GetExportRequests(chamber.CustomerId).Single(e => e.Description == description);
             Assert.Equal(WebJobs.Start.AddMinutes(3), export.StartDate);
-            Assert.Contains($"{export.Id}\\\">{description}</a>\",\"{chamber.SerialNumber}\"", await admin.GetStringAsync("/Export/GetExports"));
+            Assert.Contains($"{export.Id}\\\">Export &lt;b&gt;{guid}&lt;/b&gt;</a>\",\"{chamber.SerialNumber}\"", await admin.GetStringAsync("/Export/GetExports"));
         }
 
         [Fact]
@@ -63,6 +64,18 @@ namespace ZenveRia.Tests
             await WebJobs.PostJson(admin, "/Export/Delete", new { Keys = new[] { export.Id }, NCSRF = await WebFixture.Token(admin, "/Export/Index") });
             Assert.Null(store.GetExportRequest(chamber.CustomerId, export.Id));
             Assert.DoesNotContain(export.Id, await admin.GetStringAsync("/Export/GetExports"));
+        }
+
+        [Fact]
+        public async Task AUserNeitherListsNorDeletesTheExportsOfAnother()
+        {
+            ExportRequest export = NewExport();
+            string adminId = WebJobs.Admin(store).UserId.ToString();
+            HttpClient visitor = await web.SignedIn(WebJobs.NewUser(store, chamber.CustomerId, chamber.Id.ToString()));
+
+            Assert.Equal(HttpStatusCode.Forbidden, (await visitor.GetAsync($"/Export/GetExports/{adminId}/")).StatusCode);
+            await WebJobs.PostJson(visitor, $"/Export/Delete/{adminId}", new { Keys = new[] { export.Id }, NCSRF = await WebFixture.Token(visitor, "/Export/Index") });
+            Assert.NotNull(store.GetExportRequest(chamber.CustomerId, export.Id));
         }
     }
 }

@@ -72,6 +72,14 @@ namespace ZenveRia.Tests
             return visitor;
         }
 
+        // A visitor signed in as a user of WebJobs.NewUser
+        public async Task<HttpClient> SignedIn(IUser user)
+        {
+            HttpClient visitor = NewVisitor();
+            await SignIn(visitor, user.UserName, "secret");
+            return visitor;
+        }
+
         // Posts a form, with the visitor's CSRF token
         public static async Task<HttpResponseMessage> PostForm(HttpClient visitor, string url, Dictionary<string, string> fields)
         {

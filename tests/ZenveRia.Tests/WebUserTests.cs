@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
@@ -37,9 +38,11 @@ namespace ZenveRia.Tests
             string name = "u" + Guid.NewGuid().ToString("N");
             Assert.Contains("name=\"RoleName\"", await admin.GetStringAsync("/User/Create"));
 
-            Assert.Equal("index", (await WebFixture.PostForm(admin, "/User/Create", Fields(name))).Headers.Location?.ToString());
+            Dictionary<string, string> fields = Fields(name);
+            fields["FirstName"] = "<i>First</i>";
+            Assert.Equal("index", (await WebFixture.PostForm(admin, "/User/Create", fields)).Headers.Location?.ToString());
             Assert.Equal(new[] { "user", "customer" }, store.GetUsers().Single(u => u.UserName == name).UserClaims);
-            Assert.Contains($"\"{name}\",\"", await admin.GetStringAsync("/User/GetUsers"));
+            Assert.Contains($"&lt;i&gt;First&lt;/i&gt; Changed</a>\",\"{name}\",\"", await admin.GetStringAsync("/User/GetUsers"));
         }
 
         [Fact]
@@ -67,6 +70,10 @@ namespace ZenveRia.Tests
             HttpResponseMessage answer = await WebFixture.PostForm(admin, $"/User/Edit/{user.UserId}", Fields(user.UserName));
             Assert.Equal($"/User/Details/{user.UserId}", answer.Headers.Location?.ToString());
             Assert.Equal(("user,customer", "Changed"), (string.Join(",", Stored().UserClaims), Stored().LastName));
+
+            // Another account's user name is refused
+            Assert.Equal(HttpStatusCode.Conflict, (await WebFixture.PostForm(admin, $"/User/Edit/{user.UserId}", Fields("admin"))).StatusCode);
+            Assert.Equal(user.UserName, Stored().UserName);
         }
 
         [Fact]
@@ -92,10 +99,14 @@ namespace ZenveRia.Tests
         public async Task ALockedUserCannotSignInUntilUnlocked()
         {
             HttpClient admin = await web.Admin();
-            Assert.Equal($"/User/Details/{user.UserId}", (await admin.GetAsync($"/User/Lock/{user.UserId}")).Headers.Location?.ToString());
+            Assert.Contains($"action=\"/User/Lock/{user.UserId}\"", await admin.GetStringAsync($"/User/Details/{user.UserId}"));
+            // A link followed (a GET) changes nothing
+            await admin.GetAsync($"/User/Lock/{user.UserId}");
+            Assert.True(Stored().Enabled);
+            Assert.Equal($"/User/Details/{user.UserId}", (await WebFixture.PostForm(admin, $"/User/Lock/{user.UserId}", new())).Headers.Location?.ToString());
             Assert.Equal($"/account/login?error=disabled&username={user.UserName}", await WebFixture.SignIn(web.NewVisitor(), user.UserName, "secret"));
 
-            await admin.GetAsync($"/User/Unlock/{user.UserId}");
+            await WebFixture.PostForm(admin, $"/User/Unlock/{user.UserId}", new());
             Assert.Equal("/", await WebFixture.SignIn(web.NewVisitor(), user.UserName, "secret"));
         }
 
@@ -108,6 +119,47 @@ namespace ZenveRia.Tests
             await WebFixture.PostForm(admin, $"/User/ResetPassword/{user.UserId}", new() { ["NewPassword"] = "fresh", ["ConfirmPassword"] = "fresh" });
             Assert.Equal("/account/login?error=invalid", await WebFixture.SignIn(web.NewVisitor(), user.UserName, "secret"));
             Assert.Equal("/", await WebFixture.SignIn(web.NewVisitor(), user.UserName, "fresh"));
+        }
+
+        [Fact]
+        public async Task ACustomerAdministratorManagesTheUsersOfHisCustomerOnly()
+        {
+            UserIdentity customerAdmin = WebJobs.NewUser(store, customerId);
+            customerAdmin.AddClaim("customer");
+            store.UpdateUser(customerAdmin);
+            HttpClient visitor = await web.SignedIn(customerAdmin);
+            string otherCustomerId = store.AddCustomer("Other " + Guid.NewGuid()).Id;
+            string foreignChamber = store.AddChamber(otherCustomerId, Guid.NewGuid().ToString("N")).Id.ToString();
+            UserIdentity foreign = WebJobs.NewUser(store, otherCustomerId, foreignChamber);
+            string token = await WebFixture.Token(visitor, $"/User/Details/{user.UserId}");
+
+            // Neither a site administrator nor a user of another customer is created
+            string name = "u" + Guid.NewGuid().ToString("N");
+            foreach ((string field, string value) in new[] { ("RoleName", "admin"), ("CustomerId", otherCustomerId) })
+            {
+                Dictionary<string, string> fields = Fields(name);
+                fields[field] = value;
+                await WebFixture.PostForm(visitor, "/User/Create", fields);
+            }
+            Assert.DoesNotContain(store.GetUsers(), u => u.UserName == name);
+
+            // A user of his customer is not made a site administrator; another customer's user is neither edited,
+            // given a new password, listed nor robbed of a chamber; no chamber of another customer is handed out
+            Dictionary<string, string> toAdmin = Fields(user.UserName);
+            toAdmin["Role"] = "admin";
+            await WebFixture.PostForm(visitor, $"/User/Edit/{user.UserId}", toAdmin);
+            await WebFixture.PostForm(visitor, $"/User/Edit/{foreign.UserId}", Fields(foreign.UserName));
+            await WebFixture.PostForm(visitor, $"/User/ResetPassword/{foreign.UserId}", new() { ["NewPassword"] = "fresh", ["ConfirmPassword"] = "fresh" });
+            Assert.Equal(HttpStatusCode.Forbidden, (await visitor.GetAsync($"/User/GetChambers/{foreign.UserId}")).StatusCode);
+            await WebJobs.PostJson(visitor, $"/User/DeleteChambers/{foreign.UserId}", new { Keys = new[] { foreignChamber }, NCSRF = token });
+            await WebJobs.PostJson(visitor, $"/User/AddChamber/{user.UserId}", new { Value = foreignChamber, NCSRF = token });
+            User stored = store.GetUsers().Single(u => u.UserId == foreign.UserId);
+            Assert.Equal((otherCustomerId, foreign.Password, foreignChamber), (stored.CustomerId, stored.Password, string.Join(",", stored.Chambers)));
+            Assert.Equal(("user", ""), (string.Join(",", Stored().UserClaims), string.Join(",", Stored().Chambers)));
+
+            // A user of his customer he does create
+            Assert.Equal("index", (await WebFixture.PostForm(visitor, "/User/Create", Fields(name))).Headers.Location?.ToString());
+            Assert.Single(store.GetUsers(), u => u.UserName == name);
         }
 
         [Fact]

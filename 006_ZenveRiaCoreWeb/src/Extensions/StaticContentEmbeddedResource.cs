@@ -63,7 +63,7 @@ namespace ZenveRia.Core.Web.Extensions
             if (startAt >= 0)
                 path = path.Substring(startAt + 1);
 
-            return path.StartsWith(requestedPath, true, CultureInfo.CurrentCulture);
+            return path.StartsWith(requestedPath + "/", true, CultureInfo.CurrentCulture);
         }
 
         private static EmbeddedFileResponse GetEmbeddedResourceFile(Assembly assembly, string path, string name)
@@ -78,7 +78,7 @@ namespace ZenveRia.Core.Web.Extensions
             Log.Trace("GetEmbeddedResourceFile: Resource[{0}]", resource);
 
             var foundResourceNames = Array.FindAll(availableResourceNames, x =>
-                                x.StartsWith(resource, true, CultureInfo.CurrentCulture));
+                                string.Equals(x, resource, StringComparison.OrdinalIgnoreCase));
 
             if (foundResourceNames.Length == 1)
             {

@@ -39,7 +39,7 @@ namespace ZenveRia.Core.Web.Modules.Account
             Post["/login"] = LoginPost;
             Get["/logout"] = Logout;
 
-            Get["/Index"] = Get["/"] = _ => Response.AsRedirect("/Manage");
+            Get["/Index"] = Get["/"] = _ => Response.AsRedirect("/account/manage");
             Get["/Manage"] = GetManage;
             Post["/Manage"] = PostManage;
 
@@ -580,6 +580,12 @@ namespace ZenveRia.Core.Web.Modules.Account
         /// <returns></returns>
         private dynamic PostManage(dynamic parameters)
         {
+            // Ensure the user is logged in
+            if (Context.CurrentUser == null)
+            {
+                return Response.AsRedirect("login/?returnUrl=/account/manage");
+            }
+
             ManageUserViewModel managementModel = this.Bind();
             var user = userStore.FindByUserName(Context.CurrentUser.UserName);
 

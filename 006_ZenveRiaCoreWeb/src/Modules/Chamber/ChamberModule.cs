@@ -7,6 +7,7 @@ using ZenveRia.Core.Data;
 using ZenveRia.Core.Web.Services.Authentication;
 using NLog;
 using Nancy;
+using Nancy.Helpers;
 using Nancy.ModelBinding;
 using Nancy.Security;
 using ZenveRia.Core.Web.Modules.Shared;
@@ -68,9 +69,11 @@ namespace ZenveRia.Core.Web.Modules.Chamber
             // Proxies a request to the given device URL
             Get["/ProxyDevice"] = _ => {
                 string url = (string)Request.Query["url"];
+                var user = userStore.FindByUserName(Context.CurrentUser.UserName);
 
-                // Validate the URL
-                if (string.IsNullOrWhiteSpace(url) || (!url.StartsWith("http://") && !url.StartsWith("https://")))
+                // Validate the URL: only the device link of a chamber the user may see
+                if (string.IsNullOrWhiteSpace(url) || (!url.StartsWith("http://") && !url.StartsWith("https://"))
+                    || !user.GetChambers(db).Any(c => c.LinkUrl == url))
                 {
                     return Response.AsText("Invalid or missing URL").WithStatusCode(Nancy.HttpStatusCode.BadRequest);
                 }
@@ -291,9 +294,18 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                 return Response.AsRedirect("/Chamber/Details/" + chamber.Id.ToString());
             };
 
-            Get["/Lock/{Id}/"] = _ =>
+            Post["/Lock/{Id}/"] = _ =>
             {
                 this.RequiresClaims(new List<string> { "admin" });
+
+                try
+                {
+                    this.ValidateCsrfToken();
+                }
+                catch (Nancy.Security.CsrfValidationException)
+                {
+                    return Response.AsText("Csrf Token not valid.").WithStatusCode(Nancy.HttpStatusCode.Forbidden);
+                }
 
                 try
                 {
@@ -310,9 +322,18 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                 }
             };
 
-            Get["/Unlock/{Id}/"] = _ =>
+            Post["/Unlock/{Id}/"] = _ =>
             {
                 this.RequiresClaims(new List<string> { "admin" });
+
+                try
+                {
+                    this.ValidateCsrfToken();
+                }
+                catch (Nancy.Security.CsrfValidationException)
+                {
+                    return Response.AsText("Csrf Token not valid.").WithStatusCode(Nancy.HttpStatusCode.Forbidden);
+                }
 
                 try
                 {
@@ -379,6 +400,10 @@ namespace ZenveRia.Core.Web.Modules.Chamber
             Get["/GetChambers/{Id}"] = c =>
             {
                 var user = userStore.FindById(c.Id);
+                if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(user))
+                {
+                    return Nancy.HttpStatusCode.Forbidden;
+                }
                 return GetChambers(user);
             };
 
@@ -577,10 +602,10 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                 {
                     var rows = new List<string>();
                     rows.Add("<a href=\"/Chamber/Status/" + chamber.Id.ToString() + "\" data-key=\""
-                             + chamber.Id.ToString() + "\">" + (chamber.Name ?? chamber.SerialNumber) + "</a>");
-                    rows.Add(db.GetCustomer(chamber.CustomerId).CustomerName + " - " + chamber.CustomerId);
+                             + chamber.Id.ToString() + "\">" + HttpUtility.HtmlEncode(chamber.Name ?? chamber.SerialNumber) + "</a>");
+                    rows.Add(HttpUtility.HtmlEncode(db.GetCustomer(chamber.CustomerId).CustomerName + " - " + chamber.CustomerId));
                     rows.Add(chamber.CurrentStatus.Timestamp.ToString(CultureInfo.InvariantCulture));
-                    rows.Add(chamber.CurrentStatus.ProgramMode);
+                    rows.Add(HttpUtility.HtmlEncode(chamber.CurrentStatus.ProgramMode));
                     dt.Add(rows);
                 }
                 catch (Exception e)

@@ -162,19 +162,21 @@ namespace ZenveRia.Core.Web.Modules.Chamber
       if (firstDate.AddMinutes(MinimumEdgeTimeGap) < lastDate && isGap || lastTime == selectionEdge)
       {
         var startLightPoint = MakeInertLight(chamber);
-        AddLightDataPoint(firstTime + StartTimeAdjustment, startLightPoint);
-        AddLightDataPoint(lastTime + EndTimeAdjustment, startLightPoint);
+        AddLightDataPoint(firstTime + StartTimeAdjustment * 60, startLightPoint);
+        AddLightDataPoint(lastTime + EndTimeAdjustment * 60, startLightPoint);
 
-        AddDataPoints(tagList, firstTime + StartTimeAdjustment, chamber, 0, 0);
-        AddDataPoints(tagList, lastTime + EndTimeAdjustment, chamber, 0, 0);
+        AddDataPoints(tagList, firstTime + StartTimeAdjustment * 60, chamber, 0, 0);
+        AddDataPoints(tagList, lastTime + EndTimeAdjustment * 60, chamber, 0, 0);
       }
     }
 
     public GraphDataConverter(Core.Data.IDataStore db, Core.Data.Chamber chamber, GetChartRequest requestInfo)
     {
-      // capture original slider bounds
-      var initialMinSlider = requestInfo.minSlider;
-      var initialMaxSlider = requestInfo.maxSlider;
+      var timestampRequestList = MakeRequiredTimestamps(db, chamber, requestInfo);
+
+      // capture original slider bounds; unset ones are the first and last requested times
+      var initialMinSlider = requestInfo.minSlider != 0 ? requestInfo.minSlider : timestampRequestList.First();
+      var initialMaxSlider = requestInfo.maxSlider != 0 ? requestInfo.maxSlider : timestampRequestList.Last();
       var initialMinSliderDateTime = initialMinSlider.ToDateTime();
       var initialMaxSliderDateTime = initialMaxSlider.ToDateTime();
 
@@ -184,7 +186,6 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
       SerializationObject = new GraphDataJson();
 
-      var timestampRequestList = MakeRequiredTimestamps(db, chamber, requestInfo);
       var columnsList = new List<string>();
 
       InputConfig leftInput = GetInputConfigByInputName(chamber, requestInfo.leftAxis);

@@ -1,6 +1,7 @@
 using ZenveRia.Core.Data;
 using ZenveRia.Core.Web.Services.Authentication;
 using Nancy;
+using Nancy.Helpers;
 using Nancy.ModelBinding;
 using Nancy.Security;
 using NLog;
@@ -58,6 +59,10 @@ namespace ZenveRia.Core.Web.Modules.Export
             Get["/GetExports/{Id}/"] = c =>
             {
                 UserIdentity user = userStore.FindById(c.Id);
+                if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(user))
+                {
+                    return HttpStatusCode.Forbidden;
+                }
                 return GetExports(db.GetExportRequests(user.GetChambers(db)));
             };
 
@@ -101,6 +106,10 @@ namespace ZenveRia.Core.Web.Modules.Export
             Post["Delete/{Id}"] = x =>
             {
                 UserIdentity user = userStore.FindById(x.Id);
+                if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(user))
+                {
+                    return HttpStatusCode.Forbidden;
+                }
                 return DeleteExport(user);
             };
 
@@ -222,8 +231,8 @@ namespace ZenveRia.Core.Web.Modules.Export
                 {
                     List<string> strings = new List<string>
                             {
-                                "<a href=\"/Export/Download/" + er.Id + "\" data-key=\"" + er.Id + "\">" + (string.IsNullOrWhiteSpace(er.Description) ? "(None)" : er.Description) + "</a>",
-                                db.GetChamber(er.ChamberId.ToString()).SerialNumber,
+                                "<a href=\"/Export/Download/" + er.Id + "\" data-key=\"" + er.Id + "\">" + (string.IsNullOrWhiteSpace(er.Description) ? "(None)" : HttpUtility.HtmlEncode(er.Description)) + "</a>",
+                                HttpUtility.HtmlEncode(db.GetChamber(er.ChamberId.ToString()).SerialNumber),
                                 er.StartDate.ToString(System.Globalization.CultureInfo.InvariantCulture),
                                 er.EndDate.ToString(System.Globalization.CultureInfo.InvariantCulture)
                             };

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using NLog;
 using Nancy;
+using Nancy.Helpers;
 using Nancy.ModelBinding;
 using Nancy.Responses;
 using Nancy.Security;
@@ -40,6 +41,10 @@ namespace ZenveRia.Core.Web.Modules.User {
 				}
 
 				var form = this.Bind<CreateViewModel>();
+				var offered = MakeCreateViewModel(db, userStore);
+				if (!offered.Roles.Any(r => r.Value == form.RoleName) || !offered.Customers.Any(c => c.Value == form.CustomerId))
+					return Response.AsRedirect("index");
+
 				if (userStore.FindByUserName(form.UserName) == null) {
 					var user = new UserIdentity(form.UserName, PasswordHashTool.PasswordHashManager.CreateHash(form.Password)) {
 						CustomerId = form.CustomerId,
@@ -53,7 +58,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 					userStore.AddUser(user);
 					return Response.AsRedirect("index");
 				} else {
-					var viewModel = MakeCreateViewModel(db, userStore);
+					var viewModel = offered;
 
 					viewModel.CustomerId = form.CustomerId;
 					viewModel.FirstName = form.FirstName;
@@ -132,12 +137,15 @@ namespace ZenveRia.Core.Web.Modules.User {
 				}
 
 				var form = this.Bind<EditViewModel>();
+				UserIdentity user = userStore.FindById(x.Id);
 
 				var currentUser = userStore.FindByUserName(Context.CurrentUser.UserName);
-				if (!currentUser.HasClaim("admin") && currentUser.CustomerId != form.CustomerId)
+				if (!currentUser.CanManageUser(user) || (!currentUser.HasClaim("admin") && (currentUser.CustomerId != form.CustomerId || form.Role == "admin")))
 					return Response.AsRedirect("index");
 
-				UserIdentity user = userStore.FindById(x.Id);
+				var sameUserName = userStore.FindByUserName(form.UserName);
+				if (sameUserName != null && sameUserName.UserId != user.UserId)
+					return Response.AsText("Username already exists.").WithStatusCode((HttpStatusCode)409);
 
 				user.EmailAddress = form.EmailAddress;
 				user.SetUserName(form.UserName);
@@ -191,7 +199,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 
 				var detailsRoute = "/User/Details/" + (string)Request.Form.UserId;
 
-				if (!currentUser.HasClaim("admin") && currentUser.CustomerId != user.CustomerId) {
+				if ((!currentUser.HasClaim("admin") && currentUser.CustomerId != user.CustomerId) || !currentUser.IsAuthorizedForChamber(body.Value, db)) {
 					return Response.AsRedirect(detailsRoute);
 
 				}
@@ -216,6 +224,10 @@ namespace ZenveRia.Core.Web.Modules.User {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
 					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+				}
+
+				if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(currentUser)) {
+					return HttpStatusCode.Forbidden;
 				}
 
 				foreach(var key in toRepopulate.Keys) {
@@ -251,6 +263,9 @@ namespace ZenveRia.Core.Web.Modules.User {
 
 			Get["/GetChambers/{Id}"] =   x => {
 				UserIdentity currentUser = userStore.FindById(x.Id);
+				if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(currentUser)) {
+					return HttpStatusCode.Forbidden;
+				}
 
 				var list = new List<List<string>>();
 
@@ -265,10 +280,10 @@ namespace ZenveRia.Core.Web.Modules.User {
 					var ch = db.GetChamber(chamberId);
 					try{
 						var toAdd = new List<string>();
-						toAdd.Add("<a href=\"/Chamber/Status/" + ch.Id.ToString() + "\" data-key=\"" + ch.Id.ToString() + "\">" + (ch.Name ?? ch.SerialNumber) + "</a>");
-						toAdd.Add(db.GetCustomer(ch.CustomerId).CustomerName + " - " + ch.CustomerId);
+						toAdd.Add("<a href=\"/Chamber/Status/" + ch.Id.ToString() + "\" data-key=\"" + ch.Id.ToString() + "\">" + HttpUtility.HtmlEncode(ch.Name ?? ch.SerialNumber) + "</a>");
+						toAdd.Add(HttpUtility.HtmlEncode(db.GetCustomer(ch.CustomerId).CustomerName + " - " + ch.CustomerId));
 						toAdd.Add(ch.CurrentStatus.Timestamp.ToString(CultureInfo.InvariantCulture));
-						toAdd.Add(ch.CurrentStatus.ProgramMode);
+						toAdd.Add(HttpUtility.HtmlEncode(ch.CurrentStatus.ProgramMode));
 
 						list.Add(toAdd);
 					} catch(Exception ex) {
@@ -311,10 +326,9 @@ namespace ZenveRia.Core.Web.Modules.User {
 				}
 
 				var form = this.Bind<ResetPasswordViewModel>();
+				var user = userStore.FindById(x.Id);
 
-				if (form.NewPassword.Equals(form.ConfirmPassword)) {
-					var user = userStore.FindById(x.Id);
-
+				if (form.NewPassword.Equals(form.ConfirmPassword) && userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(user)) {
 					user.SetPassword(form.ConfirmPassword);
 
 					userStore.UpdateUser(user);
@@ -339,12 +353,12 @@ namespace ZenveRia.Core.Web.Modules.User {
 				var s = users.Select(u =>
 							{
 								var toAdd = new List<string>();
-								toAdd.Add("<a href=\"Details/" + u.UserId + "\">" + (u.FirstName + " " + u.LastName).Trim() + "</a>");
-								toAdd.Add(u.UserName);
-								toAdd.Add(TryGetCustomerName(db, u));
+								toAdd.Add("<a href=\"Details/" + u.UserId + "\">" + HttpUtility.HtmlEncode((u.FirstName + " " + u.LastName).Trim()) + "</a>");
+								toAdd.Add(HttpUtility.HtmlEncode(u.UserName));
+								toAdd.Add(HttpUtility.HtmlEncode(TryGetCustomerName(db, u)));
 								toAdd.Add(GetRoleFromClaims(u.UserClaims));
 								toAdd.Add(u.Enabled.ToString());
-								toAdd.Add("<a href=\"mailto:" + u.EmailAddress + "\">" + u.EmailAddress + "</a>");
+								toAdd.Add("<a href=\"mailto:" + HttpUtility.HtmlEncode(u.EmailAddress) + "\">" + HttpUtility.HtmlEncode(u.EmailAddress) + "</a>");
 								return toAdd;
 							}
 					).ToList();
@@ -362,8 +376,13 @@ namespace ZenveRia.Core.Web.Modules.User {
 				return response;
 			};
 
-			Get["/Lock/{Id}"] = x => {
+			Post["/Lock/{Id}"] = x => {
 				Context.CurrentUser.RequiresAnyClaim(new [] { "admin", "customer"});
+				try {
+					this.ValidateCsrfToken();
+				} catch (Nancy.Security.CsrfValidationException) {
+					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+				}
 
 				UserIdentity user = userStore.FindById(x.Id);
 
@@ -385,8 +404,13 @@ namespace ZenveRia.Core.Web.Modules.User {
 				return Response.AsRedirect(detailsRoute);
 			};
 
-			Get["/Unlock/{Id}"] = x => {
+			Post["/Unlock/{Id}"] = x => {
 				Context.CurrentUser.RequiresAnyClaim(new [] { "admin", "customer"});
+				try {
+					this.ValidateCsrfToken();
+				} catch (Nancy.Security.CsrfValidationException) {
+					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+				}
 
 				UserIdentity user = userStore.FindById(x.Id);
 

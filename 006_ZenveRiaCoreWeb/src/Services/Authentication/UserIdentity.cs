@@ -81,5 +81,11 @@ namespace ZenveRia.Core.Web.Services.Authentication
         {
             return UserChamberAccess.IsAuthorizedForChamber(UserClaims, CustomerId, Chambers, chamberId, db.GetChamber(chamberId));
         }
+
+        // A site administrator manages every user, a customer administrator the users of his customer but its site administrators
+        public bool CanManageUser(UserIdentity user)
+        {
+            return this.HasClaim("admin") || (this.HasClaim("customer") && CustomerId == user.CustomerId && !user.HasClaim("admin"));
+        }
     }
 }

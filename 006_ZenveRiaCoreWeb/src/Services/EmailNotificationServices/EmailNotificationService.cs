@@ -19,6 +19,7 @@ namespace ZenveRia.Core.Web.Services.EmailNotificationServices
     {
         private readonly DataStore dataStore;
         private readonly Logger log = LogManager.GetCurrentClassLogger();
+        private readonly object sending = new object();
         private Timer timer;
 
         public EmailNotificationService(DataStore dataStore)
@@ -28,7 +29,21 @@ namespace ZenveRia.Core.Web.Services.EmailNotificationServices
 
         public void Start()
         {
-            timer = new Timer(_ => SendDueNotifications(), null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+            // A round that outlasts the minute lets the next tick pass
+            timer = new Timer(_ =>
+            {
+                if (Monitor.TryEnter(sending))
+                {
+                    try
+                    {
+                        SendDueNotifications();
+                    }
+                    finally
+                    {
+                        Monitor.Exit(sending);
+                    }
+                }
+            }, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
 
         public void Stop()
@@ -116,30 +131,36 @@ namespace ZenveRia.Core.Web.Services.EmailNotificationServices
                 lastStatus = now;
             }
 
-            var alarmChambers = chambers.Where(c => NotificationSchedule.ChamberQualifiesForAlarmEmail(c["CurrentStatus"].AsBsonDocument, settings.MaxAlarmEmails)).ToList();
-            if (NotificationSchedule.ShouldSendAlarmNotification(now, lastAlarm, settings.AlarmNotificationFrequency, alarmChambers.Any()))
+            // What was sent is recorded, even when a later step fails
+            try
             {
-                SendNotification(user, settings, alarmChambers, "ALARM");
-                lastAlarm = now;
-                foreach (BsonDocument chamber in alarmChambers)
+                var alarmChambers = chambers.Where(c => NotificationSchedule.ChamberQualifiesForAlarmEmail(c["CurrentStatus"].AsBsonDocument, settings.MaxAlarmEmails)).ToList();
+                if (NotificationSchedule.ShouldSendAlarmNotification(now, lastAlarm, settings.AlarmNotificationFrequency, alarmChambers.Any()))
                 {
-                    dataStore.UpdateChamberAlarmEmailsSent(chamber["_id"].ToString(), NotificationSchedule.ReadAlarmEmailsSent(chamber["CurrentStatus"].AsBsonDocument) + 1);
+                    SendNotification(user, settings, alarmChambers, "ALARM");
+                    lastAlarm = now;
+                    foreach (BsonDocument chamber in alarmChambers)
+                    {
+                        dataStore.UpdateChamberAlarmEmailsSent(chamber["_id"].ToString(), NotificationSchedule.ReadAlarmEmailsSent(chamber["CurrentStatus"].AsBsonDocument) + 1);
+                    }
+                }
+
+                // A chamber whose alarm has cleared may be reported again
+                foreach (BsonDocument chamber in chambers)
+                {
+                    BsonDocument status = chamber["CurrentStatus"].AsBsonDocument;
+                    if (NotificationSchedule.ShouldResetAlarmEmailCount(status["AlarmStatus"].AsBoolean) && NotificationSchedule.ReadAlarmEmailsSent(status) > 0)
+                    {
+                        dataStore.UpdateChamberAlarmEmailsSent(chamber["_id"].ToString(), 0);
+                    }
                 }
             }
-
-            // A chamber whose alarm has cleared may be reported again
-            foreach (BsonDocument chamber in chambers)
+            finally
             {
-                BsonDocument status = chamber["CurrentStatus"].AsBsonDocument;
-                if (NotificationSchedule.ShouldResetAlarmEmailCount(status["AlarmStatus"].AsBoolean) && NotificationSchedule.ReadAlarmEmailsSent(status) > 0)
+                if (lastStatus != settings.LastStatusNotificationTime || lastAlarm != settings.LastAlarmNotificationTime)
                 {
-                    dataStore.UpdateChamberAlarmEmailsSent(chamber["_id"].ToString(), 0);
+                    dataStore.UpdateEmailNotificationTimestamps(user.UserId.ToString(), lastAlarm, lastStatus);
                 }
-            }
-
-            if (lastStatus != settings.LastStatusNotificationTime || lastAlarm != settings.LastAlarmNotificationTime)
-            {
-                dataStore.UpdateEmailNotificationTimestamps(user.UserId.ToString(), lastAlarm, lastStatus);
             }
         }
     }
