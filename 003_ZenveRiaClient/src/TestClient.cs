@@ -22,7 +22,11 @@ namespace ZenveRia.Client
             var bytes = new byte[1];
             do
             {
-                sock.Receive(bytes);
+                // The server closed the connection before the frame's end
+                if (sock.Receive(bytes) == 0)
+                {
+                    break;
+                }
                 ms.WriteByte(bytes[0]);
             }
             while (bytes[0] != 0);
@@ -120,7 +124,7 @@ namespace ZenveRia.Client
         public static void SendFile(Stream stream, string filename, string customerId, string chamberName, int delay)
         {
             StompStream sstream = new StompStream(stream);
-            StreamReader sreader = new StreamReader(filename);
+            using StreamReader sreader = new StreamReader(filename);
 
             StompFrame frame = new StompFrame(Command.CONNECT, null, "This is the body.\r\n");
             frame.SetAuthentication(customerId, chamberName);
@@ -185,7 +189,7 @@ namespace ZenveRia.Client
 
         public static void Test4(string hostname, int port, string filename, bool isSecure, string customer, string chamber, int delay)
         {
-            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            using Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             sock.Connect(new DnsEndPoint(hostname, port));
 

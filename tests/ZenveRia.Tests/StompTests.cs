@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -104,6 +107,24 @@ namespace ZenveRia.Tests
             }
 
             Assert.Equal("26.4", store.GetChamberBySerialNumber(customerId, "4711").CurrentStatus.DataValues[0]);
+        }
+
+        [Fact]
+        public void TheClientStopsReadingWhenTheServerClosesMidFrame()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            sock.Connect(listener.LocalEndpoint);
+            using (TcpClient server = listener.AcceptTcpClient())
+            {
+                server.GetStream().Write(Encoding.UTF8.GetBytes("CONNECTED\n"));
+            }
+            listener.Stop();
+
+            Task<string> read = Task.Run(() => TestClient.ReadUntilNull(sock));
+            Assert.True(read.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("CONNECTED\n", read.Result);
         }
 
         private StompFrame Connect(string customerId, string chamber)
