@@ -12,7 +12,7 @@ namespace ZenveRia.Core.Data
         {
             Id = id;
             ChamberId = chamberId;
-            ConfigDate = DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Utc);
+            ConfigDate = DateTime.UtcNow;
             ConfigVersion = 1;
             Configuration = tags;
             OutputTypes = null;

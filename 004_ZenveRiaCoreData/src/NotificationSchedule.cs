@@ -135,6 +135,11 @@ namespace ZenveRia.Core.Data
         private static DateTime LocalDateAndHourToUtc(DateTime localDate, int localHour, TimeZoneInfo localTimeZone)
         {
             DateTime localDateTime = DateTime.SpecifyKind(localDate.AddHours(localHour), DateTimeKind.Unspecified);
+            // An hour skipped by the change to daylight saving time: the first hour after it
+            if (localTimeZone.IsInvalidTime(localDateTime))
+            {
+                localDateTime = localDateTime.AddHours(1);
+            }
             return TimeZoneInfo.ConvertTimeToUtc(localDateTime, localTimeZone);
         }
 

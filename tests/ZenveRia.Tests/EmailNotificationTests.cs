@@ -88,6 +88,20 @@ namespace ZenveRia.Tests
             }
         }
 
+        [Fact]
+        public void ADailyStatusAtAnHourSkippedByDaylightSavingTimeIsDueAfterIt()
+        {
+            // UTC-5, daylight saving time from 2:00 on the second Sunday of March (2025-03-09)
+            var rule = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1),
+                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 2, 0, 0), 3, 2, DayOfWeek.Sunday),
+                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 2, 0, 0), 11, 1, DayOfWeek.Sunday));
+            TimeZoneInfo zone = TimeZoneInfo.CreateCustomTimeZone("Test", TimeSpan.FromHours(-5), "Test", "Test", "Test daylight", new[] { rule });
+            var changeDay = new DateTime(2025, 3, 9, 0, 0, 0, DateTimeKind.Utc);
+
+            Assert.False(NotificationSchedule.ShouldSendStatusUpdate(changeDay.AddHours(6).AddMinutes(59), null, NotificationSchedule.DailyMinutes, 2, zone));
+            Assert.True(NotificationSchedule.ShouldSendStatusUpdate(changeDay.AddHours(7), null, NotificationSchedule.DailyMinutes, 2, zone));
+        }
+
         private static string AddWatcher(DataStore store, string name, Chamber chamber, int smtpPort)
         {
             var user = new UserIdentity(name, PasswordHashManager.CreateHash("secret")) { Chambers = new List<string> { chamber.Id.ToString() } };
