@@ -117,8 +117,10 @@ public class CoreStompBrokerService : BackgroundService
     {
         try
         {
+            // Disposed when the accept ends, so the wait leaves no registration on the service's token
+            using var acceptEnded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var acceptTask = listener.AcceptTcpClientAsync();
-            var delayTask = Task.Delay(-1, cancellationToken); // Infinite wait, but cancellation enabled
+            var delayTask = Task.Delay(-1, acceptEnded.Token); // Infinite wait, but cancellation enabled
 
             var completed = await Task.WhenAny(acceptTask, delayTask);
 
@@ -141,10 +143,11 @@ public class CoreStompBrokerService : BackgroundService
         return base.StartAsync(cancellationToken);
     }
 
-    public override Task StopAsync(CancellationToken cancellationToken)
+    public override async Task StopAsync(CancellationToken cancellationToken)
     {
         _logger.LogInformation("Core Service is stopping");
+        // The token is cancelled first, so a waiting accept ends as a normal shutdown
+        await base.StopAsync(cancellationToken);
         _listener?.Stop();
-        return base.StopAsync(cancellationToken);
     }
 }
