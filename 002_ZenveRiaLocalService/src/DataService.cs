@@ -86,7 +86,10 @@ namespace ZenveRia.Local.Service
 
         public void Dispose()
         {
-            foreach(var client in new List<DataServiceClient>(clients))
+            List<DataServiceClient> running;
+            lock (clients) { running = new List<DataServiceClient>(clients); }
+
+            foreach(var client in running)
             {
                 client.Dispose();
             }
@@ -141,8 +144,13 @@ namespace ZenveRia.Local.Service
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Stop ends the loop this way too; any other end is logged
+                if (TcpListener != null)
+                {
+                    log.Error(ex, "DataService: No longer accepting connections");
+                }
             }
         }
 
