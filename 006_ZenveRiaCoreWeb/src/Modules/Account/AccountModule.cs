@@ -489,7 +489,7 @@ namespace ZenveRia.Core.Web.Modules.Account
                     }
                     catch (Exceptions.InvalidApiRequestException ex)
                     {
-                        log.Debug(ex);
+                        log.Error(ex, "Failed to send the password recovery e-mail");
                     }
                 }
                 return View["Account/ForgotPasswordConfirmation.cshtml"];
@@ -561,8 +561,8 @@ namespace ZenveRia.Core.Web.Modules.Account
             {
                 // Default notification settings
                 log.Debug("No notification settings found in database, using defaults");
-                viewModel.StatusUpdateFrequency = 24;
-                viewModel.AlarmNotificationFrequency = 1;
+                viewModel.StatusUpdateFrequency = 1440;
+                viewModel.AlarmNotificationFrequency = 60;
                 viewModel.StatusNotificationsEnabled = false;
                 viewModel.InitialHour = 0;
                 viewModel.SmtpHost = string.Empty;
@@ -652,8 +652,8 @@ namespace ZenveRia.Core.Web.Modules.Account
             else
             {
                 // Default notification settings
-                viewModel.StatusUpdateFrequency = 24;
-                viewModel.AlarmNotificationFrequency = 1;
+                viewModel.StatusUpdateFrequency = 1440;
+                viewModel.AlarmNotificationFrequency = 60;
                 viewModel.StatusNotificationsEnabled = false;
                 viewModel.MaxAlarmEmails = 0;
                 viewModel.InitialHour = 0;
@@ -735,7 +735,7 @@ namespace ZenveRia.Core.Web.Modules.Account
             {
                 if (!dbUserIdentity.Enabled)
                 {
-                    return Context.GetRedirect("~/account/login?error=disabled&username=" + Request.Form.Username);
+                    return Context.GetRedirect("~/account/login?error=disabled&username=" + Uri.EscapeDataString((string)Request.Form.Username));
                 }
 
                 // See if we should set the expiration date a week in the future

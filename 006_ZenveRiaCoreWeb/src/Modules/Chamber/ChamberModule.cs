@@ -289,6 +289,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                 catch (Exception error)
                 {
                     log.Error("Failed to update chamber with id " + _.Id, error);
+                    return Response.AsText("Failed to update the chamber.").WithStatusCode(Nancy.HttpStatusCode.InternalServerError);
                 }
 
                 return Response.AsRedirect("/Chamber/Details/" + chamber.Id.ToString());
@@ -380,6 +381,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                 catch (Exception e)
                 {
                     log.Error("Failed to delete chamber with id " + _.Id, e);
+                    return Response.AsText("Failed to delete the chamber.").WithStatusCode(Nancy.HttpStatusCode.InternalServerError);
                 }
 
                 return Response.AsRedirect("/Chamber/Index");

@@ -58,6 +58,11 @@ namespace ZenveRia.Core.Web.Modules.Customer
                             ViewBag.FormMessage = m;
                         }
                     }
+                    else
+                    {
+                        m = "Failed to create the customer.";
+                        ViewBag.FormMessage = m;
+                    }
                     this.log.Error(ex, "Failed to create customer");
                 }
 

@@ -77,7 +77,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 
 				var currentUser = userStore.FindByUserName(Context.CurrentUser.UserName);
 
-				if (!currentUser.HasClaim("admin") && currentUser.CustomerId != user.CustomerId) {
+				if (user == null || (!currentUser.HasClaim("admin") && currentUser.CustomerId != user.CustomerId)) {
 					return Response.AsRedirect("/index");
 
 				}
