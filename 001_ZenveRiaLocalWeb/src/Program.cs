@@ -3,6 +3,7 @@
 using System;
 using System.Configuration;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using PasswordHashTool;
 using ZenveRia.Core.Data;
@@ -18,10 +19,11 @@ namespace ZenveRia.Local.Web {
 			var webHost = new WebHost();
 			webHost.Start();
 
-			// Run until Ctrl+C or the service manager stops the process
+			// Run until Ctrl+C or the service manager stops the process (SIGTERM, held off until the web host is stopped)
 			var stopped = new ManualResetEventSlim();
 			Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopped.Set(); };
 			AppDomain.CurrentDomain.ProcessExit += (sender, e) => stopped.Set();
+			using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stopped.Set(); });
 			stopped.Wait();
 
 			webHost.Stop();
