@@ -18,7 +18,7 @@ namespace ZenveRia.Tests
     {
     }
 
-    // The web as 001 starts it: its App.config pointed at the MongoDB stand-in and free ports, the first
+    // The web as Local.Web starts it: its App.config pointed at the MongoDB stand-in and free ports, the first
     // administrator added, and WebHost started
     public sealed class WebFixture : IDisposable
     {
