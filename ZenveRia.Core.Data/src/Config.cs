@@ -76,11 +76,11 @@ namespace ZenveRia.Core.Data
             if (!String.IsNullOrEmpty(outputTypes))
             {
                 OutputTypes = outputTypes;
-                string[] outputTypesValue = outputTypes.Split(",");
-                for (int i = 0; i < outputTypesValue.Length; i++)
+                string[] outputTypesArray = outputTypes.Split(",");
+                for (int i = 0; i < outputTypesArray.Length; i++)
                 {
                     string tag = $"EO_{i + 1}";
-                    if ((Int32.TryParse(outputTypesValue[i], out int value)) && (configTags.Contains(tag)))
+                    if ((Int32.TryParse(outputTypesArray[i], out int value)) && (configTags.Contains(tag)))
                     {
                         switch (value)
                         {
@@ -104,8 +104,6 @@ namespace ZenveRia.Core.Data
             const int MAX_SLOTS = 4;
             const int THERMOCOUPLE_SLOT = 5;
 
-            string[] inputTypesArray = null;
-            string[] slotTypesArray = null;
             string[] inputNamesArray = null;
             string[] inputUnitsArray = null;
             var configTags = Configuration.Split(",").ToList();

@@ -239,11 +239,11 @@ namespace ZenveRia.Core.Data
                 .SortBy(d => d.Timestamp).FirstOrDefault();
         }
 
-        public void AddChamberData(Chamber chamber, string s)
+        public void AddChamberData(Chamber chamber, string dataLine)
         {
             Config config = chamber.CurrentConfig;
             string[] tags = config.Configuration.Split(',');
-            string[] values = s.Trim().Split(',');
+            string[] values = dataLine.Trim().Split(',');
             var tagDictionary = new Dictionary<string, string>();
             for (int i = 0; i < tags.Length && i < values.Length; i++)
             {
@@ -260,7 +260,7 @@ namespace ZenveRia.Core.Data
             {
                 device = new DeviceData(chamber.Id, config.Id) { Timestamp = minute, DataSamples = new string[0] };
             }
-            device.DataSamples = device.DataSamples.Append(s.Trim()).ToArray();
+            device.DataSamples = device.DataSamples.Append(dataLine.Trim()).ToArray();
             device.Count = device.DataSamples.Length;
             deviceData.ReplaceOne(d => d.Id == device.Id, device, new ReplaceOptions { IsUpsert = true });
 
@@ -595,9 +595,9 @@ namespace ZenveRia.Core.Data
             UpdateChamberStatus(chamberId, Builders<Chamber>.Update.Set(c => c.CurrentStatus.AlarmEmailsSent, alarmEmailsSent));
         }
 
-        public void UpdateChamberAlarmStatus(string chamberId, bool v)
+        public void UpdateChamberAlarmStatus(string chamberId, bool alarmStatus)
         {
-            UpdateChamberStatus(chamberId, Builders<Chamber>.Update.Set(c => c.CurrentStatus.AlarmStatus, v));
+            UpdateChamberStatus(chamberId, Builders<Chamber>.Update.Set(c => c.CurrentStatus.AlarmStatus, alarmStatus));
         }
 
         private void UpdateChamberStatus(string chamberId, UpdateDefinition<Chamber> update)

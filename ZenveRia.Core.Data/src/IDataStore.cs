@@ -36,7 +36,7 @@ namespace ZenveRia.Core.Data
         IEnumerable<DeviceData> GetChamberData(ObjectId chamberId, DateTime startDate, DateTime endDate);
         DeviceData GetChamberPrevData(ObjectId chamberId, DateTime startDate);
         DeviceData GetChamberNextData(ObjectId chamberId, DateTime endDate);
-        void AddChamberData(Chamber chamber, string s);
+        void AddChamberData(Chamber chamber, string dataLine);
 
         // Chamber Data (Readable)
         IEnumerable<ChamberData> GetChamberDataReadable(ObjectId chamberId);
@@ -95,7 +95,7 @@ namespace ZenveRia.Core.Data
             DateTime? lastStatusNotificationTime);
 
         void UpdateChamberAlarmEmailsSent(string chamberId, int alarmEmailsSent);
-        void UpdateChamberAlarmStatus(string chamberId, bool v);
+        void UpdateChamberAlarmStatus(string chamberId, bool alarmStatus);
         void ResetAlarmEmailsSent();
         #endregion
     }

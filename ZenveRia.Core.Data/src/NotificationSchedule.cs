@@ -95,7 +95,7 @@ namespace ZenveRia.Core.Data
 
         public static DateTime? AsUtc(DateTime? value)
         {
-            return value.HasValue ? AsUtc(value.Value) : (DateTime?)null;
+            return value.HasValue ? AsUtc(value.Value) : null;
         }
 
         // Interprets localHour on the local calendar date that utcNow falls on, returns UTC
