@@ -121,13 +121,13 @@ namespace ZenveRia.Client
             sock.Dispose();
         }
 
-        public static void SendFile(Stream stream, string filename, string customerId, string chamberName, int delay)
+        public static void SendFile(Stream stream, string filename, string customerId, string chamberSerialNumber, int delay)
         {
             StompStream sstream = new StompStream(stream);
             using StreamReader sreader = new StreamReader(filename);
 
             StompFrame frame = new StompFrame(Command.CONNECT, null, "This is the body.\r\n");
-            frame.SetAuthentication(customerId, chamberName);
+            frame.SetAuthentication(customerId, chamberSerialNumber);
             frame.Write(sstream);
 
             frame = StompFrame.Read(sstream);
@@ -266,8 +266,7 @@ namespace ZenveRia.Client
                         else if (args[i] == "--delay")
                         {
                             int temp;
-                            string s = args[++i];
-                            if (int.TryParse(s, out temp))
+                            if (int.TryParse(args[++i], out temp))
                                 delay = temp;
                             else
                             {

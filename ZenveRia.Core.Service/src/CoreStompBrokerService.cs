@@ -27,12 +27,12 @@ public class CoreStompBrokerService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var mongoLoggingId = _config.ConnectionString?.Length > 0
+        var loggedConnectionString = _config.ConnectionString?.Length > 0
             ? (_config.ConnectionString.Contains("@") ? "***" : _config.ConnectionString)
             : "(not set)";
         _logger.LogInformation(
             "Core Service STOMP Broker starting. Port: {Port}, MongoDB: {MongoConnection}",
-            _config.StompPort, mongoLoggingId);
+            _config.StompPort, loggedConnectionString);
 
         try
         {
@@ -120,7 +120,7 @@ public class CoreStompBrokerService : BackgroundService
             // Disposed when the accept ends, so the wait leaves no registration on the service's token
             using var acceptEnded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var acceptTask = listener.AcceptTcpClientAsync();
-            var delayTask = Task.Delay(-1, acceptEnded.Token); // Infinite wait, but cancellation enabled
+            var delayTask = Task.Delay(Timeout.Infinite, acceptEnded.Token); // Infinite wait, but cancellation enabled
 
             var completed = await Task.WhenAny(acceptTask, delayTask);
 

@@ -161,8 +161,7 @@ namespace ZenveRia.Local.Service
             var buffer = new byte[stream.Length];
             stream.Read(buffer, 0, buffer.Length);
 
-            var certificate = new X509Certificate2(buffer, "PFX_PASSWORD_PLACEHOLDER");
-            return certificate;
+            return new X509Certificate2(buffer, "PFX_PASSWORD_PLACEHOLDER");
         }
 
         private void ClientDisconnected(DataServiceClient client)
@@ -217,7 +216,7 @@ namespace ZenveRia.Local.Service
                 var stream = new NetworkStream(socket);
                 try
                 {
-                    using (var servicer = new Core.Service.StompServicer(connectionString!, expirationDays))
+                    using (var servicer = new Core.Service.StompServicer(connectionString, expirationDays))
                     {
                         servicer.Run(stream);
                     }
@@ -256,7 +255,7 @@ namespace ZenveRia.Local.Service
                         {
                             sslStream.AuthenticateAsServer(sslCertificate, false, System.Security.Authentication.SslProtocols.Tls12, true);
 
-                            using (var servicer = new Core.Service.StompServicer(connectionString!, expirationDays))
+                            using (var servicer = new Core.Service.StompServicer(connectionString, expirationDays))
                             {
                                 servicer.Run(sslStream);
                             }

@@ -40,19 +40,15 @@ namespace ZenveRia.Local.Service
 
             // Create DataServiceConfig from IConfiguration and register it for DI.
             builder.Services.AddHostedService<DataServiceWorker>();
-            builder.Services.AddSingleton(sp =>
-            {
-                var cfg = sp.GetRequiredService<IConfiguration>();
-                return new DataServiceConfig(cfg);
-            });
+            builder.Services.AddSingleton(sp => new DataServiceConfig(sp.GetRequiredService<IConfiguration>()));
 
             var host = builder.Build();
             var startupLogger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Startup");
             startupLogger.LogInformation("AppBase (config/log base path): {AppBase}", basePath);
             var appsettingsPath = Path.Combine(basePath, "appsettings.json");
             startupLogger.LogInformation("appsettings.json exists: {Exists} at {Path}", File.Exists(appsettingsPath), appsettingsPath);
-            var logDataStoreCs = host.Services.GetRequiredService<IConfiguration>().GetConnectionString("DataStore");
-            startupLogger.LogInformation("ConnectionStrings:DataStore is {Status}", string.IsNullOrEmpty(logDataStoreCs) ? "MISSING" : "set (MongoDB configured)");
+            var dataStoreConnectionString = host.Services.GetRequiredService<IConfiguration>().GetConnectionString("DataStore");
+            startupLogger.LogInformation("ConnectionStrings:DataStore is {Status}", string.IsNullOrEmpty(dataStoreConnectionString) ? "MISSING" : "set (MongoDB configured)");
             startupLogger.LogInformation("Log file: {LogPath}", Path.Combine(basePath, "ZenveRiaDataService.log"));
             host.Run();
         }
