@@ -116,7 +116,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                     chamberUnits[i] = String.Empty;
 
                     //get the input meta data from the current configuration and write it out if it is available
-                    var inputMetaData = chamber.CurrentConfig.Inputs.FirstOrDefault(@as => @as.Tag == tagName);
+                    var inputMetaData = chamber.CurrentConfig.Inputs.FirstOrDefault(input => input.Tag == tagName);
                     if (inputMetaData != null)
                     {
                         chamberInputs[i] = inputMetaData.Name;
@@ -190,7 +190,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                     chamberUnits[i] = String.Empty;
 
                     //get the input meta data from the current configuration and write it out if it is available
-                    var inputMetaData = chamber.CurrentConfig.Inputs.FirstOrDefault(@as => @as.Tag == tagName);
+                    var inputMetaData = chamber.CurrentConfig.Inputs.FirstOrDefault(input => input.Tag == tagName);
                     if (inputMetaData != null)
                     {
                         chamberInputs[i] = inputMetaData.Name;
@@ -447,28 +447,28 @@ namespace ZenveRia.Core.Web.Modules.Chamber
                     var firstChamberData = db.GetFirstChamberDataReadable(chamber.Id);
                     if (firstChamberData != null)
                     {
-                        var actual_analogs = new List<string>();
-                        var actual_digitals = new List<string>();
-                        actual_digitals.Add("None"); //add the 'None' option first
+                        var leftAxisOptions = new List<string>();
+                        var rightAxisOptions = new List<string>();
+                        rightAxisOptions.Add("None"); //add the 'None' option first
 
                         foreach (var input in chamber.CurrentConfig.Inputs)
                         {
-                            actual_analogs.Add(input.Name);
-                            actual_digitals.Add(input.Name);
+                            leftAxisOptions.Add(input.Name);
+                            rightAxisOptions.Add(input.Name);
                         }
 
                         var lastRecord = db.GetLastChamberDataReadable(chamber.Id);
                         var lastTimestamp = DateTimeToUnix.ToUnixEpoch(lastRecord.Timestamp) + (lastRecord.Count * 60);
 
-                        var actual_data = new ChartMetadata()
+                        var metadata = new ChartMetadata()
                         {
-                            left = actual_analogs,
-                            right = actual_digitals,
+                            left = leftAxisOptions,
+                            right = rightAxisOptions,
                             firstTimestamp = DateTimeToUnix.ToUnixEpoch(firstChamberData.Timestamp),
                             lastTimestamp = lastTimestamp
                         };
 
-                        return JsonConvert.SerializeObject(actual_data);
+                        return JsonConvert.SerializeObject(metadata);
                     }
 
                     // Default answer in case a chamber has no data.
@@ -519,7 +519,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
                 if (user.IsAuthorizedForChamber(model.Id, db))
                 {
-                    return View["Chamber/Users.cshtml", (object) model];
+                    return View["Chamber/Users.cshtml", model];
                 }
 
                 return Response.AsRedirect("/Chamber/Index");
@@ -542,7 +542,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
                 if (user.IsAuthorizedForChamber(model.Id, db))
                 {
-                    return View["Chamber/Control.cshtml", (object)model];
+                    return View["Chamber/Control.cshtml", model];
                 }
 
                 return Response.AsRedirect("/Chamber/Index");

@@ -23,8 +23,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
             {
                 foreach (var user in listUsers)
                 {
-                    var foo = new User { UserName = user.UserName, FirstName = user.FirstName, LastName = user.LastName, EmailAddress = user.EmailAddress };
-                    UserList.Add(foo);
+                    UserList.Add(new User { UserName = user.UserName, FirstName = user.FirstName, LastName = user.LastName, EmailAddress = user.EmailAddress });
                 }
             }
         }

@@ -13,9 +13,8 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
        public static DateTime ToDateTime(this long seconds)
        {
-           var time = new DateTime(1970, 1, 1);
            long newTime = seconds*TimeSpan.TicksPerSecond;
-           return new DateTime(time.Ticks + newTime);
+           return new DateTime(BaseTime.Ticks + newTime);
        }
    }
 }

@@ -53,9 +53,9 @@ namespace ZenveRia.Core.Web.Modules.Chamber
         var current = details.LastOrDefault();
         if (current == null || current.Count == 10)
         {
-          var newRoll = new List<string>();
-          details.Add(newRoll);
-          current = newRoll;
+          var newRow = new List<string>();
+          details.Add(newRow);
+          current = newRow;
         }
 
         current.Add(light);
@@ -67,9 +67,9 @@ namespace ZenveRia.Core.Web.Modules.Chamber
         var current = details.LastOrDefault();
         if (current == null || current.Count == 10 || forceNewRow)
         {
-          var newRoll = new List<string>();
-          details.Add(newRoll);
-          current = newRoll;
+          var newRow = new List<string>();
+          details.Add(newRow);
+          current = newRow;
         }
 
         current.Add(eventName);
@@ -95,13 +95,13 @@ namespace ZenveRia.Core.Web.Modules.Chamber
           return false;
         }
 
-        DataPoint objAsPart = obj as DataPoint;
-        if (objAsPart == null)
+        DataPoint objAsDataPoint = obj as DataPoint;
+        if (objAsDataPoint == null)
         {
           return false;
         }
 
-        return Equals(objAsPart);
+        return Equals(objAsDataPoint);
       }
 
       public bool Contains(long time)
@@ -126,7 +126,6 @@ namespace ZenveRia.Core.Web.Modules.Chamber
           return -1;
         }
 
-        x.CompareTo(other.x);
         return x.CompareTo(other.x);
       }
     }
@@ -338,9 +337,9 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
     private LightDataPoint MakeLightDataPoint(ChamberData slice, Core.Data.Chamber chamber, int index)
     {
-      int onCount = 0;
+      int reportedCount = 0;
       int offCount = 0;
-      int partialCount = 0;
+      int fullyOnCount = 0;
       var lightDataPoint = new LightDataPoint();
 
       foreach (string lightTag in chamber.CurrentConfig.OutputLightTags)
@@ -351,10 +350,9 @@ namespace ZenveRia.Core.Web.Modules.Chamber
         string valueString = "NA";
         if (slice.Lights.TryGetValue(lightTag, out lightCells))
         {
-          lightName = long.Parse(lightTag.Substring(3)).ToString(CultureInfo.InvariantCulture);
-          value = lightCells.Values[index] / 1000;
+          value = lightCells.Values[index] / DataLight.Multiplier;
           valueString = value.ToString() + "%";
-          onCount++;
+          reportedCount++;
         }
 
         if (value >= 0 && value <= 10)
@@ -363,18 +361,18 @@ namespace ZenveRia.Core.Web.Modules.Chamber
         }
         else if (value >= 100)
         {
-          partialCount++;
+          fullyOnCount++;
         }
 
         lightDataPoint.Add(lightName, valueString);
       }
 
-      if (offCount == onCount)
+      if (offCount == reportedCount)
       {
         lightDataPoint.summary = "Off";
         lightDataPoint.icon = "../../Content/Images/status_lights_off.png";
       }
-      else if (partialCount == onCount)
+      else if (fullyOnCount == reportedCount)
       {
         lightDataPoint.summary = "On";
         lightDataPoint.icon = "../../Content/Images/status_lights_on.png";
@@ -389,12 +387,12 @@ namespace ZenveRia.Core.Web.Modules.Chamber
       foreach (var eventTag in chamber.CurrentConfig.OutputEventTags)
       {
         DataLight eventCells;
-        var lightName = long.Parse(eventTag.Substring(3)).ToString(CultureInfo.InvariantCulture);
+        var eventName = long.Parse(eventTag.Substring(3)).ToString(CultureInfo.InvariantCulture);
         string valueString = string.Empty;
 
         if (slice.Lights.TryGetValue(eventTag, out eventCells))
         {
-          if (eventCells.Values[index] / 1000 > 0)
+          if (eventCells.Values[index] / DataLight.Multiplier > 0)
           {
             valueString = "ON";
           }
@@ -404,7 +402,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
           }
         }
 
-        lightDataPoint.AddEvent(lightName, valueString, firstEvent);
+        lightDataPoint.AddEvent(eventName, valueString, firstEvent);
         firstEvent = false;
       }
 
@@ -510,15 +508,15 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
     public void AddDataPoints(List<string> tagList, long timeStamp, Core.Data.Chamber chamber, double yValueProcess, double yValueSet)
     {
-      foreach (string lightCellName in tagList)
+      foreach (string columnName in tagList)
       {
-        if (string.IsNullOrEmpty(lightCellName) || lightCellName.Equals("None"))
+        if (string.IsNullOrEmpty(columnName) || columnName.Equals("None"))
         {
           continue;
         }
 
-        var processVar = lightCellName + "_processValue";
-        var setPointVar = lightCellName + "_setPoint";
+        var processVar = columnName + "_processValue";
+        var setPointVar = columnName + "_setPoint";
 
         if (!_dataLists.ContainsKey(setPointVar))
         {
@@ -538,15 +536,15 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
     public void AddDataPoints(string processValueKey, string setPointKey, long timeStamp, double yValueProcess, double yValueSet)
     {
-      var procDataPoint = _dataLists[processValueKey].Any(item => item.x == timeStamp);
-      var setDataPoint = _dataLists[setPointKey].Any(item => item.x == timeStamp);
+      var hasProcessPoint = _dataLists[processValueKey].Any(item => item.x == timeStamp);
+      var hasSetPoint = _dataLists[setPointKey].Any(item => item.x == timeStamp);
 
-      if (!procDataPoint)
+      if (!hasProcessPoint)
       {
         _dataLists[processValueKey].Add(new DataPoint { x = timeStamp, y = yValueProcess });
       }
 
-      if (!setDataPoint)
+      if (!hasSetPoint)
       {
         _dataLists[setPointKey].Add(new DataPoint { x = timeStamp, y = yValueSet });
       }
@@ -563,11 +561,11 @@ namespace ZenveRia.Core.Web.Modules.Chamber
     // Responsible for making timestamps to get from DB
     public List<long> MakeRequiredTimestamps(Core.Data.IDataStore db, Core.Data.Chamber chamber, GetChartRequest requestInfo)
     {
-        var dbFirstTimestamp = db.GetFirstChamberDataReadable(chamber.Id);
-        var dbLastTimestamp = db.GetLastChamberDataReadable(chamber.Id);
-        long containerStartTime = dbFirstTimestamp.Timestamp.ToUnixEpoch();
+        var firstRecord = db.GetFirstChamberDataReadable(chamber.Id);
+        var lastRecord = db.GetLastChamberDataReadable(chamber.Id);
+        long containerStartTime = firstRecord.Timestamp.ToUnixEpoch();
         int resolutionInMinutes = chamber.RecordingResolution;
-        long containerEndTime = dbLastTimestamp.Timestamp.ToUnixEpoch() + dbLastTimestamp.Count * 60 * resolutionInMinutes;
+        long containerEndTime = lastRecord.Timestamp.ToUnixEpoch() + lastRecord.Count * 60 * resolutionInMinutes;
 
         long sliderMinTime = requestInfo.minSlider != 0 ? requestInfo.minSlider - requestInfo.minSlider % 60 : containerStartTime;
         long sliderMaxTime = requestInfo.maxSlider != 0 ? requestInfo.maxSlider - requestInfo.maxSlider % 60 : containerEndTime;
@@ -597,8 +595,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
     public string GetJson()
     {
-      var converted = JsonConvert.SerializeObject(this.SerializationObject, Newtonsoft.Json.Formatting.Indented);
-      return converted;
+      return JsonConvert.SerializeObject(this.SerializationObject, Newtonsoft.Json.Formatting.Indented);
     }
 
     private IEnumerable<long> MakeRequiredTimestamps(long firstTimestamp, long lastTimestamp, int numSamples, int resolution)
@@ -617,7 +614,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
       // Otherwise evenly distribute the samples along the given range
       else
       {
-        double interval = (double)range / (double)numSamples;
+        double interval = (double)range / numSamples;
         double currentTime = firstTimestamp;
         while (currentTime < lastTimestamp)
         {
@@ -631,8 +628,7 @@ namespace ZenveRia.Core.Web.Modules.Chamber
 
     private InputConfig GetInputConfigByInputName(Core.Data.Chamber chamber, string inputName)
     {
-      InputConfig result = null;
-      result = chamber.CurrentConfig.Inputs.FirstOrDefault(i => i.Name == inputName);
+      InputConfig result = chamber.CurrentConfig.Inputs.FirstOrDefault(i => i.Name == inputName);
       if (result == null)
       {
         result = chamber.CurrentConfig.Inputs.FirstOrDefault(i => i.Tag == inputName);

@@ -145,8 +145,7 @@ namespace ZenveRia.Core.Web.Modules.Home
                             }
                         }
                         var cellDataList = new List<string>();
-                        var cell1 = "<a href=\"/Chamber/Status/" + HttpUtility.HtmlEncode(chamber.Id.ToString()) + "\">" + HttpUtility.HtmlEncode(chamber.Name ?? chamber.SerialNumber) + "</a>";
-                        cellDataList.Add(cell1);
+                        cellDataList.Add("<a href=\"/Chamber/Status/" + HttpUtility.HtmlEncode(chamber.Id.ToString()) + "\">" + HttpUtility.HtmlEncode(chamber.Name ?? chamber.SerialNumber) + "</a>");
                         cellDataList.Add(HttpUtility.HtmlEncode(db.GetCustomer(chamber.CustomerId).CustomerName));
                         cellDataList.Add(chamber.CurrentStatus.Timestamp.ToString(CultureInfo.InvariantCulture));
                         cellDataList.Add(HttpUtility.HtmlEncode(chamber.CurrentStatus.ProgramMode));
