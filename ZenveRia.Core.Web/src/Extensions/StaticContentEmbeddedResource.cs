@@ -31,7 +31,7 @@ namespace ZenveRia.Core.Web.Extensions
         /// <param name="namespacePrefix">The prefix namespace for the content</param>
         public static Func<NancyContext, string, Response> AddEmbeddedResourcePath(string requestedPath, Assembly assembly, string namespacePrefix)
         {
-            return (context, s) =>
+            return (context, rootPath) =>
             {
                 var requestedUri = context.Request.Path;
 

@@ -83,8 +83,7 @@ namespace ZenveRia.Core.Web.Modules.Account
             {
                 log.Error(ex, "Error resetting alarm emails");
                 // For 500 errors, we need to use a Nancy response object
-                var response = Response.AsJson(new { success = false, message = ex.Message, details = ex.InnerException?.Message }, HttpStatusCode.OK);
-                return response.WithStatusCode(HttpStatusCode.InternalServerError);
+                return Response.AsJson(new { success = false, message = ex.Message, details = ex.InnerException?.Message }, HttpStatusCode.OK).WithStatusCode(HttpStatusCode.InternalServerError);
             }
         }
 
@@ -122,11 +121,11 @@ namespace ZenveRia.Core.Web.Modules.Account
                 }
 
                 // Default values
-                int statusUpdateFrequency = 1440; // Tagebuchstand default to 1 day
+                int statusUpdateFrequency = NotificationSchedule.DailyMinutes; // Tagebuchstand default to 1 day
                 int initialHour = 0; // Default to midnight
                 bool notificationsEnabled = false;
 
-                int alarmNotificationFrequency = 60;
+                int alarmNotificationFrequency = NotificationSchedule.HourlyMinutes;
 
                 int maxAlarmEmails = 0;
 
@@ -134,12 +133,12 @@ namespace ZenveRia.Core.Web.Modules.Account
                 if (form["StatusUpdateFrequency"].HasValue && 
                     !int.TryParse(form["StatusUpdateFrequency"], out statusUpdateFrequency))
                 {
-                    statusUpdateFrequency = 1440; // Default to 1 day if parsing fails
+                    statusUpdateFrequency = NotificationSchedule.DailyMinutes; // Default to 1 day if parsing fails
                     log.Warn($"Failed to parse StatusUpdateFrequency: {form["StatusUpdateFrequency"]}");
                 }
 
                 // Parse initial hour, only for daily, weekly and two-weekly updates
-                if ((statusUpdateFrequency == 1440 || statusUpdateFrequency == 10080 || statusUpdateFrequency == 20160) &&
+                if ((statusUpdateFrequency == NotificationSchedule.DailyMinutes || statusUpdateFrequency == NotificationSchedule.WeeklyMinutes || statusUpdateFrequency == NotificationSchedule.FourteenDayMinutes) &&
                     form["InitialHour"].HasValue && 
                     (!int.TryParse(form["InitialHour"], out initialHour) || initialHour < 0 || initialHour > 23))
                 {
@@ -154,7 +153,7 @@ namespace ZenveRia.Core.Web.Modules.Account
                 if (form["AlarmNotificationFrequency"].HasValue && 
                     !int.TryParse(form["AlarmNotificationFrequency"], out alarmNotificationFrequency))
                 {
-                    alarmNotificationFrequency = 60; // Default to 1 hour if parsing fails
+                    alarmNotificationFrequency = NotificationSchedule.HourlyMinutes; // Default to 1 hour if parsing fails
                     log.Warn($"Failed to parse AlarmNotificationFrequency: {form["AlarmNotificationFrequency"]}");
                 }
 
@@ -347,8 +346,7 @@ namespace ZenveRia.Core.Web.Modules.Account
                     message = ex.Message + (ex.InnerException != null ? " - " + ex.InnerException.Message : ""),
                     details = ex.InnerException?.Message
                 };
-                var response = Response.AsJson(errorDetails, HttpStatusCode.OK);
-                return response.WithStatusCode(HttpStatusCode.InternalServerError);
+                return Response.AsJson(errorDetails, HttpStatusCode.OK).WithStatusCode(HttpStatusCode.InternalServerError);
             }
         }
 
@@ -380,13 +378,13 @@ namespace ZenveRia.Core.Web.Modules.Account
                 if (recoveryTokenGuid != Guid.Empty)
                 {
                     // See if we can find the stored recovery token 
-                    var recoveryGuid = db.GetUserForResetToken(recoveryTokenGuid);
+                    var userId = db.GetUserForResetToken(recoveryTokenGuid);
 
                     // This token is available
-                    if (recoveryGuid != null)
+                    if (userId != null)
                     {
                         // Make sure the user still exists
-                        var user = userStore.FindById(recoveryGuid.ToString());
+                        var user = userStore.FindById(userId.ToString());
                         if (user != null)
                         {
                             // Make sure the new password "works"
@@ -398,7 +396,7 @@ namespace ZenveRia.Core.Web.Modules.Account
                             // Update the recover flag, change the user and send back confirmation
                             user.SetPassword(model.Password);
                             userStore.UpdateUser(user);
-                            db.RemoveResetToken(recoveryGuid.Value);
+                            db.RemoveResetToken(userId.Value);
                             return View["Account/ResetPasswordConfirmation.cshtml"];
                         }
                     }
@@ -427,13 +425,13 @@ namespace ZenveRia.Core.Web.Modules.Account
                 if (recoveryTokenGuid != Guid.Empty)
                 {
                     // See if the nonce is valid
-                    var recoveryGuid = db.GetUserForResetToken(recoveryTokenGuid);
+                    var userId = db.GetUserForResetToken(recoveryTokenGuid);
 
                     // Well, it is available
-                    if (recoveryGuid != null)
+                    if (userId != null)
                     {
                         // Also, make sure the user exists
-                        var user = userStore.FindById(recoveryGuid.ToString());
+                        var user = userStore.FindById(userId.ToString());
                         if (user != null)
                         {
                             var viewModel = new ResetPasswordViewModel { Code = recoveryTokenGuid.ToString() };
@@ -561,8 +559,8 @@ namespace ZenveRia.Core.Web.Modules.Account
             {
                 // Default notification settings
                 log.Debug("No notification settings found in database, using defaults");
-                viewModel.StatusUpdateFrequency = 1440;
-                viewModel.AlarmNotificationFrequency = 60;
+                viewModel.StatusUpdateFrequency = NotificationSchedule.DailyMinutes;
+                viewModel.AlarmNotificationFrequency = NotificationSchedule.HourlyMinutes;
                 viewModel.StatusNotificationsEnabled = false;
                 viewModel.InitialHour = 0;
                 viewModel.SmtpHost = string.Empty;
@@ -604,9 +602,9 @@ namespace ZenveRia.Core.Web.Modules.Account
             user.EmailAddress = managementModel.EmailAddress;
             string message = "Your information has been updated";
 
-            var savedOldPassword = managementModel.OldPassword ?? string.Empty;
+            var oldPassword = managementModel.OldPassword ?? string.Empty;
             // User could not supply old password, dont do a goddamn thing!
-            if (PasswordHashManager.ValidatePassword(savedOldPassword, user.Password))
+            if (PasswordHashManager.ValidatePassword(oldPassword, user.Password))
             {
                 // User added a new password, try to apply it
                 if (!string.IsNullOrWhiteSpace(managementModel.NewPassword) || !string.IsNullOrWhiteSpace(managementModel.ConfirmPassword))
@@ -652,8 +650,8 @@ namespace ZenveRia.Core.Web.Modules.Account
             else
             {
                 // Default notification settings
-                viewModel.StatusUpdateFrequency = 1440;
-                viewModel.AlarmNotificationFrequency = 60;
+                viewModel.StatusUpdateFrequency = NotificationSchedule.DailyMinutes;
+                viewModel.AlarmNotificationFrequency = NotificationSchedule.HourlyMinutes;
                 viewModel.StatusNotificationsEnabled = false;
                 viewModel.MaxAlarmEmails = 0;
                 viewModel.InitialHour = 0;

@@ -32,8 +32,8 @@ namespace ZenveRia.Core.Web.Modules.Customer
             };
             Post["/Create"] = _ =>
             {
-                string m = null;
-                var c = new CustomerViewModel();
+                string message = null;
+                var submitted = new CustomerViewModel();
                 try
                 {
                     this.ValidateCsrfToken();
@@ -45,31 +45,31 @@ namespace ZenveRia.Core.Web.Modules.Customer
                 try
                 {
                     var formData = this.Bind<CustomerViewModel>();
-                    c.CustomerName = formData.CustomerName;
+                    submitted.CustomerName = formData.CustomerName;
                     this.db.AddCustomer(formData.CustomerName);
                 }
                 catch (Exception ex)
                 {
                     if (ex is CustomerExistsException)
                     {
-                        m = ex.Message;
-                        if (!String.IsNullOrEmpty(m))
+                        message = ex.Message;
+                        if (!String.IsNullOrEmpty(message))
                         {
-                            ViewBag.FormMessage = m;
+                            ViewBag.FormMessage = message;
                         }
                     }
                     else
                     {
-                        m = "Failed to create the customer.";
-                        ViewBag.FormMessage = m;
+                        message = "Failed to create the customer.";
+                        ViewBag.FormMessage = message;
                     }
                     this.log.Error(ex, "Failed to create customer");
                 }
 
-                if (!String.IsNullOrEmpty(m))
+                if (!String.IsNullOrEmpty(message))
                 {
                     var cvm = new CustomerViewModel(this.Context);
-                    cvm.CustomerName = c.CustomerName;
+                    cvm.CustomerName = submitted.CustomerName;
                     return View["Customer/Create", cvm];
                 }
                 else
@@ -97,7 +97,7 @@ namespace ZenveRia.Core.Web.Modules.Customer
             };
             Post["/Edit/{Id}/"] = c =>
             {
-                string m = null;
+                string message = null;
                 ZenveRia.Core.Data.Customer customer = null;
                 try
                 {
@@ -110,7 +110,7 @@ namespace ZenveRia.Core.Web.Modules.Customer
                 try
                 {
                     var formData = this.Bind<CustomerViewModel>();
-                    customer = (ZenveRia.Core.Data.Customer)this.db.GetCustomer(c.Id);
+                    customer = this.db.GetCustomer(c.Id);
                     customer.CustomerName = formData.CustomerName;
                     this.db.UpdateCustomer(customer);
                     return Response.AsRedirect("/Customer/Details/" + customer.Id, RedirectResponse.RedirectType.SeeOther);
@@ -119,15 +119,15 @@ namespace ZenveRia.Core.Web.Modules.Customer
                 {
                     if (ex is CustomerExistsException)
                     {
-                        m = ex.Message;
-                        if (!String.IsNullOrEmpty(m))
+                        message = ex.Message;
+                        if (!String.IsNullOrEmpty(message))
                         {
-                            ViewBag.FormMessage = m;
+                            ViewBag.FormMessage = message;
                         }
                     }
                     this.log.Error("Failed to update customer with id " + c.Id, ex);
 
-                    if (!String.IsNullOrEmpty(m))
+                    if (!String.IsNullOrEmpty(message))
                     {
                         var cvm = new CustomerViewModel(this.Context);
                         cvm.Id = customer.Id;
@@ -195,8 +195,7 @@ namespace ZenveRia.Core.Web.Modules.Customer
 
             Get["/"] = Get["/Index"] = _ =>
             {
-                var lvm = new LayoutViewModel(Context);
-                return View["Customer/Index.cshtml", lvm];
+                return View["Customer/Index.cshtml", new LayoutViewModel(Context)];
             };
             
             Get["/GetCustomers"] = c =>

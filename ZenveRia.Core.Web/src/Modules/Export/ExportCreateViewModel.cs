@@ -19,12 +19,12 @@ namespace ZenveRia.Core.Web.Modules.Export
 			this.EndDate = System.DateTime.Now.Date;
 			this.StartDate = this.EndDate.AddYears (-1);
 			this.Chambers = new List<SelectListItem> ();
-			foreach(var obj in chambers)
+			foreach(var chamber in chambers)
 			{
-				if (this.ChamberId == obj.Id.ToString ()) {
-					this.Chambers.Add (new SelectListItem (obj.Name, obj.Id.ToString(), true));
+				if (this.ChamberId == chamber.Id.ToString ()) {
+					this.Chambers.Add (new SelectListItem (chamber.Name, chamber.Id.ToString(), true));
 				} else {
-					this.Chambers.Add (new SelectListItem (obj.Name, obj.Id.ToString(), false));
+					this.Chambers.Add (new SelectListItem (chamber.Name, chamber.Id.ToString(), false));
 				}
 			}
 		}

@@ -74,7 +74,7 @@ namespace ZenveRia.Core.Web.Modules.Export
                 }
                 catch (CsrfValidationException)
                 {
-                    return Response.AsText("Csrf Token not valid.").WithStatusCode(403);
+                    return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
                 }
 
                 ExportCreateViewModel vm = this.Bind();
@@ -148,16 +148,16 @@ namespace ZenveRia.Core.Web.Modules.Export
                     }
                 }
 
-                IEnumerable<DeviceData> data2 = null;
+                IEnumerable<DeviceData> dataInRange = null;
                 if (firstTimestamp.HasValue
                     && lastTimestamp.HasValue)
                 {
-                    data2 = db.GetChamberData(export.GetChamber().Id, firstTimestamp.Value, lastTimestamp.Value);
+                    dataInRange = db.GetChamberData(export.GetChamber().Id, firstTimestamp.Value, lastTimestamp.Value);
                 }
 
-                if (data2 != null)
+                if (dataInRange != null)
                 {
-                    IList<DeviceData> resultset = data2 as IList<DeviceData> ?? data2.ToList();
+                    IList<DeviceData> resultset = dataInRange as IList<DeviceData> ?? dataInRange.ToList();
                     if (resultset.Any())
                     {
                         if (user.IsAuthorizedForChamber(export.ChamberId.ToString(), db))
@@ -168,9 +168,9 @@ namespace ZenveRia.Core.Web.Modules.Export
                                 var charactersToReplace = new List<char>(Path.GetInvalidFileNameChars());
                                 charactersToReplace.AddRange(new char[] { ' ', ';' });
 
-                                outputFileName = charactersToReplace.Aggregate(outputFileName, (current, @in) => current.Replace(@in, '-'));
+                                outputFileName = charactersToReplace.Aggregate(outputFileName, (current, invalidChar) => current.Replace(invalidChar, '-'));
 
-                                string xlsxFileName = outputFileName + ".zip";
+                                string zipFileName = outputFileName + ".zip";
 
                                 Config config = db.GetChamberConfiguration(resultset.First().ConfigId);
 
@@ -200,7 +200,7 @@ namespace ZenveRia.Core.Web.Modules.Export
                                 return new Response
                                 {
                                     Headers = {
-                                        { "Content-Disposition", "attachment; filename=" + xlsxFileName }
+                                        { "Content-Disposition", "attachment; filename=" + zipFileName }
                                     },
                                     ContentType = "application/zip",
                                     Contents = str =>
@@ -224,12 +224,12 @@ namespace ZenveRia.Core.Web.Modules.Export
 
         public Response GetExports(IEnumerable<ExportRequest> exports)
         {
-            List<List<string>> export = new List<List<string>>();
+            List<List<string>> rows = new List<List<string>>();
             foreach (ExportRequest er in exports)
             {
                 try
                 {
-                    List<string> strings = new List<string>
+                    List<string> row = new List<string>
                             {
                                 "<a href=\"/Export/Download/" + er.Id + "\" data-key=\"" + er.Id + "\">" + (string.IsNullOrWhiteSpace(er.Description) ? "(None)" : HttpUtility.HtmlEncode(er.Description)) + "</a>",
                                 HttpUtility.HtmlEncode(db.GetChamber(er.ChamberId.ToString()).SerialNumber),
@@ -237,7 +237,7 @@ namespace ZenveRia.Core.Web.Modules.Export
                                 er.EndDate.ToString(System.Globalization.CultureInfo.InvariantCulture)
                             };
 
-                    export.Add(strings);
+                    rows.Add(row);
                 }
                 catch (Exception ex)
                 {
@@ -247,7 +247,7 @@ namespace ZenveRia.Core.Web.Modules.Export
 
             string jsonResult = Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<string, List<List<string>>>
                 {
-                    {"data", export}
+                    {"data", rows}
                 });
 
             byte[] jsonBytes = Encoding.UTF8.GetBytes(jsonResult);
@@ -269,7 +269,7 @@ namespace ZenveRia.Core.Web.Modules.Export
             }
             catch (CsrfValidationException)
             {
-                return Response.AsText("Csrf Token not valid.").WithStatusCode(403);
+                return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
             }
 
             foreach (string key in keyValues.Keys)

@@ -37,12 +37,12 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				var form = this.Bind<CreateViewModel>();
-				var offered = MakeCreateViewModel(db, userStore);
-				if (!offered.Roles.Any(r => r.Value == form.RoleName) || !offered.Customers.Any(c => c.Value == form.CustomerId))
+				var viewModel = MakeCreateViewModel(db, userStore);
+				if (!viewModel.Roles.Any(r => r.Value == form.RoleName) || !viewModel.Customers.Any(c => c.Value == form.CustomerId))
 					return Response.AsRedirect("index");
 
 				if (userStore.FindByUserName(form.UserName) == null) {
@@ -58,8 +58,6 @@ namespace ZenveRia.Core.Web.Modules.User {
 					userStore.AddUser(user);
 					return Response.AsRedirect("index");
 				} else {
-					var viewModel = offered;
-
 					viewModel.CustomerId = form.CustomerId;
 					viewModel.FirstName = form.FirstName;
 					viewModel.LastName = form.LastName;
@@ -133,7 +131,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				var form = this.Bind<EditViewModel>();
@@ -190,7 +188,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				UserIdentity user = userStore.FindById(x.Id);
@@ -214,27 +212,27 @@ namespace ZenveRia.Core.Web.Modules.User {
 			Post["/DeleteChambers/{Id}"] = x => {
 				Context.CurrentUser.RequiresAnyClaim(new [] { "admin", "customer"});
 
-				UserIdentity currentUser = userStore.FindById(x.Id);
+				UserIdentity user = userStore.FindById(x.Id);
 
-				var toRepopulate = this.Bind<KeyValues>();
+				var toRemove = this.Bind<KeyValues>();
 
 				// Anti-forgery token is not in Context.Request.Body so we hack the key into Request.Form
-				Request.Form["NCSRF"] = toRepopulate.NCSRF;
+				Request.Form["NCSRF"] = toRemove.NCSRF;
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
-				if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(currentUser)) {
+				if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(user)) {
 					return HttpStatusCode.Forbidden;
 				}
 
-				foreach(var key in toRepopulate.Keys) {
-					currentUser.Chambers.RemoveAll(ch => ch.Equals(key));
+				foreach(var key in toRemove.Keys) {
+					user.Chambers.RemoveAll(ch => ch.Equals(key));
 				}
 
-				db.UpdateUser(currentUser);
+				db.UpdateUser(user);
 
 				return string.Empty;
 			};
@@ -243,11 +241,11 @@ namespace ZenveRia.Core.Web.Modules.User {
 			Get["/GetAddChambers/{Id}"] =   x => {
 				Context.CurrentUser.RequiresAnyClaim(new [] { "admin", "customer"});
 
-				UserIdentity currentUser = userStore.FindById(x.Id);
+				UserIdentity user = userStore.FindById(x.Id);
 
 				var s = JsonConvert.SerializeObject(
-					db.GetChambers(currentUser.CustomerId)
-				      .Where(c => !currentUser.Chambers.Contains(c.Id.ToString()))
+					db.GetChambers(user.CustomerId)
+				      .Where(c => !user.Chambers.Contains(c.Id.ToString()))
 				      .OrderBy(c => c.SerialNumber)
 				      .Select(c => new Dictionary<string, string>{{"Name", c.Name}, {"Id", c.Id.ToString()}})
 				      .ToList());
@@ -262,21 +260,21 @@ namespace ZenveRia.Core.Web.Modules.User {
 			};
 
 			Get["/GetChambers/{Id}"] =   x => {
-				UserIdentity currentUser = userStore.FindById(x.Id);
-				if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(currentUser)) {
+				UserIdentity user = userStore.FindById(x.Id);
+				if (!userStore.FindByUserName(Context.CurrentUser.UserName).CanManageUser(user)) {
 					return HttpStatusCode.Forbidden;
 				}
 
 				var list = new List<List<string>>();
 
-				IEnumerable<string> chs;
-				if (!currentUser.HasClaim("admin")) {
-					chs = currentUser.Chambers;
+				IEnumerable<string> chamberIds;
+				if (!user.HasClaim("admin")) {
+					chamberIds = user.Chambers;
 				} else {
-					chs = db.GetAllChambers().Select(c => c.Id.ToString());
+					chamberIds = db.GetAllChambers().Select(c => c.Id.ToString());
 				}
 
-				foreach(var chamberId in chs) {
+				foreach(var chamberId in chamberIds) {
 					var ch = db.GetChamber(chamberId);
 					try{
 						var toAdd = new List<string>();
@@ -322,7 +320,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				var form = this.Bind<ResetPasswordViewModel>();
@@ -350,7 +348,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 					users = new List<IUser>();
 				}
 
-				var s = users.Select(u =>
+				var rows = users.Select(u =>
 							{
 								var toAdd = new List<string>();
 								toAdd.Add("<a href=\"Details/" + u.UserId + "\">" + HttpUtility.HtmlEncode((u.FirstName + " " + u.LastName).Trim()) + "</a>");
@@ -363,11 +361,11 @@ namespace ZenveRia.Core.Web.Modules.User {
 							}
 					).ToList();
 
-				var data = new Dictionary<string, List<List<string>>>{{"data", s }};
+				var data = new Dictionary<string, List<List<string>>>{{"data", rows }};
 
-				var s2 = JsonConvert.SerializeObject(data);
+				var s = JsonConvert.SerializeObject(data);
 
-				var json = Encoding.UTF8.GetBytes(s2);
+				var json = Encoding.UTF8.GetBytes(s);
 
 				Response response = new Response();
 				response.ContentType = "application/json";
@@ -381,7 +379,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				UserIdentity user = userStore.FindById(x.Id);
@@ -409,7 +407,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				UserIdentity user = userStore.FindById(x.Id);
@@ -437,7 +435,7 @@ namespace ZenveRia.Core.Web.Modules.User {
 				try {
 					this.ValidateCsrfToken();
 				} catch (Nancy.Security.CsrfValidationException) {
-					return Response.AsText("Csrf Token not valid.").WithStatusCode((HttpStatusCode)403);
+					return Response.AsText("Csrf Token not valid.").WithStatusCode(HttpStatusCode.Forbidden);
 				}
 
 				UserIdentity user = userStore.FindById(x.Id);
